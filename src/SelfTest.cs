@@ -74,12 +74,12 @@ namespace PiaojuPrint
         {
             SB.AppendLine("== 金额大写 ==");
             Equal("0", "零元整", AmountText.ToChinese(0));
-            Equal("1", "壹元整", AmountText.ToChinese(1));
-            Equal("10", "壹拾元整", AmountText.ToChinese(10));
-            Equal("100", "壹佰元整", AmountText.ToChinese(100));
-            Equal("1005", "壹仟零伍元整", AmountText.ToChinese(1005));
-            Equal("10005", "壹万零伍元整", AmountText.ToChinese(10005));
-            Equal("100000", "壹拾万元整", AmountText.ToChinese(100000));
+            Equal("1", "壹元整", AmountText.ToChinese(1m));
+            Equal("10", "壹拾元整", AmountText.ToChinese(10m));
+            Equal("100", "壹佰元整", AmountText.ToChinese(100m));
+            Equal("1005", "壹仟零伍元整", AmountText.ToChinese(1005m));
+            Equal("10005", "壹万零伍元整", AmountText.ToChinese(10005m));
+            Equal("100000", "壹拾万元整", AmountText.ToChinese(100000m));
             Equal("1409.50", "壹仟肆佰零玖元伍角整", AmountText.ToChinese(1409.5m));
             Equal("10.05", "壹拾元零伍分", AmountText.ToChinese(10.05m));
             Equal("123456789.12", "壹亿贰仟叁佰肆拾伍万陆仟柒佰捌拾玖元壹角贰分", AmountText.ToChinese(123456789.12m));

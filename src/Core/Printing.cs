@@ -729,7 +729,7 @@ namespace PiaojuPrint.Core
 
         /// <summary>渲染完整一纸（背景 + 内容 + 可选辅助线），供图片导出/预览使用。</summary>
         public static Bitmap RenderOnPaper(object layout, DocData d, double paperWmm, double paperHmm, double dpi,
-            int rotation, bool fitToPrintable, Color background,
+            int rotation, bool fitToPrintable, Color background = default(Color),
             double offsetXmm = 0, double offsetYmm = 0,
             double printableX = 0, double printableY = 0, double printableW = 0, double printableH = 0,
             double marginTop = 10, double marginRight = 10, double marginBottom = 10, double marginLeft = 10,
@@ -760,7 +760,7 @@ namespace PiaojuPrint.Core
             bmp.SetResolution((float)dpi, (float)dpi);
             using (Graphics g = Graphics.FromImage(bmp))
             {
-                g.Clear(background);
+                g.Clear(background.IsEmpty ? Color.White : background);
                 g.PageUnit = GraphicsUnit.Pixel;
                 g.SmoothingMode = SmoothingMode.HighQuality;
                 g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;

@@ -222,7 +222,7 @@ namespace PiaojuPrint.UI
             return tb;
         }
 
-        public static FieldBox ReadOnlyText(int width, string text = "")
+        public static FieldBox ReadOnlyText(int width = 0, string text = "")
         {
             // 只读显示框（本机码、版本等）
             FieldBox tb = new FieldBox(false);
