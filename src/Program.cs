@@ -509,7 +509,7 @@ namespace PiaojuPrint
                             Pump(900);
                             using (var bmp = new System.Drawing.Bitmap(pv.Width, pv.Height))
                             {
-                                pv.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, pv.Width, pv.Height));
+                                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(pv.Location, System.Drawing.Point.Empty, pv.Size);
                                 bmp.Save(System.IO.Path.Combine(outDir, "07-preview.png"), System.Drawing.Imaging.ImageFormat.Png);
                             }
                             pv.Close();
@@ -525,7 +525,7 @@ namespace PiaojuPrint
                             Pump(500);
                             using (var bmp = new System.Drawing.Bitmap(abt.Width, abt.Height))
                             {
-                                abt.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, abt.Width, abt.Height));
+                                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(abt.Location, System.Drawing.Point.Empty, abt.Size);
                                 bmp.Save(System.IO.Path.Combine(outDir, "08-about.png"), System.Drawing.Imaging.ImageFormat.Png);
                             }
                             abt.Close();
@@ -540,7 +540,7 @@ namespace PiaojuPrint
                             Pump(600);
                             using (var bmp = new System.Drawing.Bitmap(sp.Width, sp.Height))
                             {
-                                sp.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, sp.Width, sp.Height));
+                                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(sp.Location, System.Drawing.Point.Empty, sp.Size);
                                 bmp.Save(System.IO.Path.Combine(outDir, "09-sponsor.png"), System.Drawing.Imaging.ImageFormat.Png);
                             }
                             sp.Close();
@@ -596,11 +596,12 @@ namespace PiaojuPrint
             return null;
         }
 
+        // The window is copied from the screen: Mono's DrawToBitmap paints no child controls.
         static void Shot(Form f, string path)
         {
             using (var bmp = new System.Drawing.Bitmap(f.Width, f.Height))
             {
-                f.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, f.Width, f.Height));
+                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(f.Location, System.Drawing.Point.Empty, f.Size);
                 bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             }
         }
