@@ -549,7 +549,7 @@ namespace PiaojuPrint.Core
                     // minus the printable start makes coordinate 0,0 the physical paper corner,
                     // which the ruler relies on.
                     g.TranslateTransform((float)(-printable.X * px), (float)(-printable.Y * px));
-                    DrawCalibrationPage(g, plan, dpi, ps.PrinterName, ctx, opt);
+                    DrawPrinted(g, paperWmm, paperHmm, dpi, pg => DrawCalibrationPage(pg, plan, dpi, ps.PrinterName, ctx, opt));
                     e.HasMorePages = false;
                 };
 
@@ -770,6 +770,31 @@ namespace PiaojuPrint.Core
             return bmp;
         }
 
+        /// <summary>
+        /// Draws one printed page. Under Mono the printer Graphics (libgdiplus over cairo) places
+        /// DrawString text in points and ignores the world transform, so there the page is drawn
+        /// on a bitmap at the printer's dpi first and that bitmap is printed 1:1.
+        /// </summary>
+        private static void DrawPrinted(Graphics g, double paperWmm, double paperHmm, double dpi, Action<Graphics> draw)
+        {
+            if (Type.GetType("Mono.Runtime") == null) { draw(g); return; }
+            double px = Units.MmToPx(1, dpi);
+            int w = Math.Max(1, (int)Math.Round(paperWmm * px)), h = Math.Max(1, (int)Math.Round(paperHmm * px));
+            using (var bmp = new Bitmap(w, h))
+            {
+                bmp.SetResolution((float)dpi, (float)dpi);
+                using (Graphics bg = Graphics.FromImage(bmp))
+                {
+                    bg.Clear(Color.White);
+                    bg.PageUnit = GraphicsUnit.Pixel;
+                    bg.SmoothingMode = SmoothingMode.HighQuality;
+                    bg.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+                    draw(bg);
+                }
+                g.DrawImage(bmp, new RectangleF(0, 0, w, h));
+            }
+        }
+
         // ============================================================
         //                         打印引擎
         // ============================================================
@@ -939,7 +964,7 @@ namespace PiaojuPrint.Core
                 // This shift moves the origin from the printable-area corner back to the paper
                 // corner, so the plan's paper-based coordinates land where measured.
                 g.TranslateTransform((float)(-printable.X * pxF), (float)(-printable.Y * pxF));
-                Printing.DrawPlan(g, plan, layout, d, dpi);
+                Printing.DrawPrinted(g, pw, ph, dpi, pg => Printing.DrawPlan(pg, plan, layout, d, dpi));
                 // The index advances after drawing, and HasMorePages is true only while documents
                 // remain, giving exactly one page per document.
                 _index++;
