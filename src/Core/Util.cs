@@ -25,7 +25,7 @@ namespace PiaojuPrint.Core
         public static string ExportDir { get { return Path.Combine(AppRoot, "export"); } }
         public static string BackupDir { get { return Path.Combine(AppRoot, "backup"); } }
         public static string ConfigPath { get { return Path.Combine(AppRoot, "config.json"); } }
-        public static string DbPath { get { return Path.Combine(AppRoot, "piaoju.db"); } }
+        public static string DbPath { get { return Path.Combine(AppRoot, "data", "piaoju.db"); } }
 
         /// <summary>程序所在目录（不带结尾分隔符）。</summary>
         public static string InstallDir
@@ -35,7 +35,7 @@ namespace PiaojuPrint.Core
 
         public static void EnsureDirs()
         {
-            foreach (string d in new[] { AppRoot, LogDir, ExportDir, BackupDir }) Directory.CreateDirectory(d);
+            foreach (string d in new[] { AppRoot, LogDir, ExportDir, BackupDir, Path.GetDirectoryName(DbPath) }) Directory.CreateDirectory(d);
         }
 
         /// <summary>追加一行日志；写日志失败不影响调用方。</summary>

@@ -799,7 +799,7 @@ namespace PiaojuPrint.UI
             try
             {
                 int n;
-                using (Ui.Busy(FindForm(), "正在生成示例数据…")) { n = Seed.SeedDemo(_db, 48); }
+                using (Ui.Busy(FindForm(), "正在生成示例数据…")) { n = Seed.SeedDemo(_db, 18); }
                 UpdateDbInfo();
                 Util.Info("已导入 " + n + " 张示例单据。");
             }

@@ -32,7 +32,7 @@ namespace PiaojuPrint.Tests
             string s = File.ReadAllText(stat);
             Assert.Contains("doc=5 ", s);
             Assert.Contains("payee=", s);
-            Assert.Contains(Path.Combine(TestHome.Data, "piaoju.db"), s);
+            Assert.Contains(Path.Combine(TestHome.Data, "data", "piaoju.db"), s);
             Assert.Equal(3, TestHome.Run(out o, "--clear", "no"));
             TestHome.Run(out o, "--dbstat", stat);
             Assert.Contains("doc=5 ", File.ReadAllText(stat));
