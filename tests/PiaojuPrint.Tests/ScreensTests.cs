@@ -386,5 +386,45 @@ namespace PiaojuPrint.Tests
             Assert.Equal(diag + 1, Files(Util.LogDir, "diagnose-*.txt").Length);
             Run(() => rf.Close());
         }
+
+        [Fact]
+        public void FirstStartOffersDemoDataAndShowsEveryPage()
+        {
+            Run(() =>
+            {
+                Assert.Contains("2.11.4", form.Text);
+                foreach (string page in new[] { "archive", "report", "template", "settings", "entry" }) { form.Show(page); Pump(200); }
+                Assert.NotNull(Get<SettingsView>(form, "_settings"));
+                cfg.FirstRun = true;
+                Program.SuppressFirstRun = false;
+            });
+            try { Answering(() => Call(form, "FirstRunPrompt"), "Return", "Return"); }
+            finally { Program.SuppressFirstRun = true; }
+            Assert.Equal(48, Docs());
+            Assert.False(AppConfig.Load().FirstRun);
+        }
+
+        [Fact]
+        public void SettingsPrinterPresetPaperCheckAndCalibration()
+        {
+            SettingsView s = null;
+            string printer = Printing.DefaultPrinterName();
+            string outDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+            int pdfs = Files(outDir, "*.pdf").Length;
+            Run(() =>
+            {
+                form.Show("settings"); Pump(300); s = Get<SettingsView>(form, "_settings");
+                var box = Get<ComboBox>(s, "_printer");
+                box.SelectedIndex = box.Items.IndexOf(printer);
+            });
+            Answering(() => Click(s, "保存为本机预设"), "Return");
+            Assert.NotNull(PrintProfiles.Get(printer));
+            Answering(() => Click(s, "清除本机预设"), "Return", "Return");
+            Assert.Null(PrintProfiles.Get(printer));
+            Answering(() => Click(s, "检测纸张支持"), "Return");
+            Answering(() => Click(s, "测试打印（校准页）"), "Return");
+            for (int i = 0; i < 40 && Files(outDir, "*.pdf").Length <= pdfs; i++) System.Threading.Thread.Sleep(500);
+            Assert.Equal(pdfs + 1, Files(outDir, "*.pdf").Length);
+        }
     }
 }
