@@ -327,6 +327,9 @@ namespace PiaojuPrint.Tests
             Assert.Equal(18, Docs());
             Answering(() => Click(s, "清空全部数据"), "Return", "Return", "Return");
             Assert.Equal(0, Docs());
+            Run(() => Type(s, "_leftMark", "示范商行"));
+            Answering(() => Click(s, "保存设置"), "Return");
+            Assert.Equal("示范商行", AppConfig.Load().LeftMarkText);
             Run(() => Click(s, "生成导入模板"));
             Assert.Equal(2, Files(Path.Combine(Util.AppRoot, "templates-import"), "*.xlsx").Length);
             Answering(() => Click(s, "关于本软件"), "Escape");
