@@ -57,8 +57,10 @@ namespace PiaojuPrint.Core
             return new FontSpec(family, pt * (s.FontScale > 0 ? s.FontScale : 1), bold);
         }
 
-        static void Title(Canvas c, FormStyle s, double cx)
+        /// <summary>标题（可带双下划线）与日期行。</summary>
+        static void Header(Canvas c, FormStyle s, double cx, DocData d)
         {
+            if (s.ShowDate) c.Text(d.DocDate.ToString("yyyy 年 MM 月 dd 日"), cx, 25.5, Font(s, "宋体", s.LabelSize));
             if (!s.ShowTitle || string.IsNullOrEmpty(s.TitleText)) return;
             double w = Math.Max(30, s.TitleText.Length * s.TitleSize * 0.62);
             c.Justify(s.TitleText, cx - w / 2, cx + w / 2, 14, Font(s, "宋体", s.TitleSize, true));
@@ -67,10 +69,13 @@ namespace PiaojuPrint.Core
             c.Line(cx - w / 2 - 3, 20.0, cx + w / 2 + 3, 20.0, 0.3);
         }
 
-        static void DateLine(Canvas c, FormStyle s, double cx, DocData d)
+        /// <summary>各行上边线：基础行高 = 表格高度 / 行数，再加各行微调；返回 n + 1 个 y 值。</summary>
+        static double[] RowTops(double y0, double height, double[] extra, int n)
         {
-            if (!s.ShowDate) return;
-            c.Text(d.DocDate.ToString("yyyy 年 MM 月 dd 日"), cx, 25.5, Font(s, "宋体", s.LabelSize));
+            var top = new double[n + 1];
+            top[0] = y0;
+            for (int i = 0; i < n; i++) top[i + 1] = top[i] + height / n + (extra != null && i < extra.Length ? extra[i] : 0);
+            return top;
         }
 
         static void Signatures(Canvas c, FormStyle s, double x0, double x1, string[] labels)
@@ -96,17 +101,12 @@ namespace PiaojuPrint.Core
             var small = Font(s, "宋体", s.LabelSize * 0.72);
             double x0 = L.TableLeft, x1 = L.TableLeft + L.TableWidth, y0 = L.TableTop;
             double cx = (x0 + x1) / 2;
-            Title(c, s, cx);
-            DateLine(c, s, cx, d);
+            Header(c, s, cx, d);
             if (L.ShowPayerHeader && !string.IsNullOrWhiteSpace(d.Payer)) c.TextAt(L.PayerHeaderPrefix + d.Payer, x0, 25.5, lab);
             if (L.ShowSerialNo) c.TextRight("字 号：" + (string.IsNullOrEmpty(d.FormNo) ? "　　　　" : d.FormNo), x1, 25.5, lab);
 
-            // 行高 = 基础行高 + 微调
-            var h = new double[6];
-            for (int i = 0; i < 6; i++) h[i] = L.TableHeight / 6 + (L.RowExtra != null && i < L.RowExtra.Length ? L.RowExtra[i] : 0);
-            var top = new double[7];
-            top[0] = y0;
-            for (int i = 0; i < 6; i++) top[i + 1] = top[i] + h[i];
+            double[] top = RowTops(y0, L.TableHeight, L.RowExtra, 6);
+            double[] h = top.Skip(1).Select((y, i) => y - top[i]).ToArray();
             double y1 = top[6];
             double vx = x0 + L.LabelColW, rx = x1 - L.RightColW;
 
@@ -191,16 +191,12 @@ namespace PiaojuPrint.Core
             var small = Font(s, "宋体", s.LabelSize * 0.78);
             double x0 = L.TableLeft, x1 = L.TableLeft + L.TableWidth, y0 = L.TableTop;
             double cx = (x0 + x1) / 2;
-            Title(c, s, cx);
-            DateLine(c, s, cx, d);
+            Header(c, s, cx, d);
             c.TextAt("报销部门：" + d.Dept, x0, 25.5, lab);
             if (L.ShowSerialNoPages) c.TextRight("单据及附件共 " + (d.Pages > 0 ? d.Pages.ToString() : "　") + " 页", x1, 25.5, lab);
 
-            var h = new double[7];
-            for (int i = 0; i < 7; i++) h[i] = L.TableHeight / 7 + (L.RowExtra != null && i < L.RowExtra.Length ? L.RowExtra[i] : 0);
-            var top = new double[8];
-            top[0] = y0;
-            for (int i = 0; i < 7; i++) top[i + 1] = top[i] + h[i];
+            double[] top = RowTops(y0, L.TableHeight, L.RowExtra, 7);
+            double[] h = top.Skip(1).Select((y, i) => y - top[i]).ToArray();
             double y1 = top[7], yTotal = top[6];
             double xUse = x0 + L.ColUseW, xAmt = xUse + L.ColAmountW, xNote = xAmt + L.ColNoteW;
             double xRev = xNote + L.ColReviewW, xLead = xRev + L.ColLeaderLabelW;

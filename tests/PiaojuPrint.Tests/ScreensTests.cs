@@ -226,14 +226,12 @@ namespace PiaojuPrint.Tests
             Assert.Equal("已改", db.GetDoc(id).Reason);
         }
 
-        [Fact]
-        public void ArchiveActionsExportChangeDeleteFill()
+        /// <summary>Three demo documents in the archive, the first two rows selected.</summary>
+        ArchiveView ArchiveWithTwoSelected(out long[] picked)
         {
             Seed.SeedDemo(db, 3);
             ArchiveView a = null;
-            long[] picked = null;
-            string export = Path.Combine(TestHome.Data, "export");
-            int xlsx = Files(export, "*.xlsx").Length, pdf = Files(export, "*.pdf").Length;
+            long[] ids = null;
             Run(() =>
             {
                 form.Show("archive"); Pump(300);
@@ -241,8 +239,19 @@ namespace PiaojuPrint.Tests
                 a.Query();
                 var grid = Get<DataGridView>(a, "_grid");
                 grid.ClearSelection(); grid.Rows[0].Selected = true; grid.Rows[1].Selected = true;
-                picked = new[] { ((DocData)grid.Rows[0].Tag).Id, ((DocData)grid.Rows[1].Tag).Id };
+                ids = new[] { ((DocData)grid.Rows[0].Tag).Id, ((DocData)grid.Rows[1].Tag).Id };
             });
+            picked = ids;
+            return a;
+        }
+
+        [Fact]
+        public void ArchiveActionsExportChangeDeleteFill()
+        {
+            string export = Path.Combine(TestHome.Data, "export");
+            int xlsx = Files(export, "*.xlsx").Length, pdf = Files(export, "*.pdf").Length;
+            long[] picked;
+            ArchiveView a = ArchiveWithTwoSelected(out picked);
             Answering(() => Click(a, "导出 Excel"), "ctrl+a type:" + Path.Combine(export, "archive.xlsx") + " Return", "Return");
             Assert.Equal(xlsx + 1, Files(export, "*.xlsx").Length);
             string newest = Path.Combine(export, "archive.pdf");
@@ -355,18 +364,10 @@ namespace PiaojuPrint.Tests
         [Fact]
         public void ArchivePrintButtonsSendToThePrinterAndLog()
         {
-            Seed.SeedDemo(db, 3);
             string outDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
             int pdfs = Files(outDir, "*.pdf").Length;
-            ArchiveView a = null;
-            Run(() =>
-            {
-                form.Show("archive"); Pump(300);
-                a = Get<ArchiveView>(form, "_archive");
-                a.Query();
-                var grid = Get<DataGridView>(a, "_grid");
-                grid.ClearSelection(); grid.Rows[0].Selected = true; grid.Rows[1].Selected = true;
-            });
+            long[] picked;
+            ArchiveView a = ArchiveWithTwoSelected(out picked);
             // "preview first?" No: straight to the printer, then the result box
             Answering(() => Click(a, "批量打印"), "Escape", "Return");
             Assert.Equal(2L, db.Raw.Scalar("SELECT COUNT(DISTINCT doc_id) FROM print_log"));
