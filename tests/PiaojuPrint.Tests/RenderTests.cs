@@ -62,6 +62,22 @@ namespace PiaojuPrint.Tests
         }
 
         [Fact]
+        public void LeftMarkFromSettingsIsDrawnBesideThePaymentForm()
+        {
+            var layout = TemplateStore.ScreenDefaultPayment();
+            float plain;
+            using (var b = PageRender.Render("payment", layout, Payment(), 96)) plain = InkMm(b, 96).Left;
+            AppConfig.Current.LeftMarkText = "示范商行";
+            try
+            {
+                using (var b = PageRender.Render("payment", layout, Payment(), 96)) Assert.True(InkMm(b, 96).Left < plain - 3);
+                layout.ShowCompanyMark = false;
+                using (var b = PageRender.Render("payment", layout, Payment(), 96)) Assert.Equal(plain, InkMm(b, 96).Left);
+            }
+            finally { AppConfig.Current.LeftMarkText = ""; }
+        }
+
+        [Fact]
         public void AmountRowShowsWordsOrPositionCells()
         {
             var layout = TemplateStore.ScreenDefaultPayment();

@@ -131,6 +131,7 @@ namespace PiaojuPrint.Tests
                 Click(pv, "归零");
                 Assert.Equal(0, local.PrintOffsetX);
                 local.PrintRotation = 0; local.Save();
+                PrintProfiles.Remove(Get<string>(pv, "_printer"));
             });
             Answering(() => Click(pv, "导出 PDF"), "ctrl+a type:" + Path.Combine(export, "preview.pdf") + " Return", "Escape");
             Assert.Equal(pdfs + 1, Files(export, "*.pdf").Length);
@@ -339,6 +340,9 @@ namespace PiaojuPrint.Tests
             Run(() => Type(s, "_leftMark", "示范商行"));
             Answering(() => Click(s, "保存设置"), "Return");
             Assert.Equal("示范商行", AppConfig.Load().LeftMarkText);
+            // the mark is drawn left of the payment form; later tests measure the plain form
+            Run(() => Type(s, "_leftMark", ""));
+            Answering(() => Click(s, "保存设置"), "Return");
             Run(() => Click(s, "生成导入模板"));
             Assert.Equal(2, Files(Path.Combine(Util.AppRoot, "templates-import"), "*.xlsx").Length);
             Answering(() => Click(s, "关于本软件"), "Escape");
