@@ -21,6 +21,10 @@ namespace PiaojuPrint.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
         }
 
+        /// <summary>Runs when the test assembly loads, before any test can reach the program's data.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Start() { Directory.CreateDirectory(Dir); }
+
         public static string Data { get { return Path.Combine(Dir, "PiaoXiaoYin"); } }
 
         public static string NewDir()
@@ -48,4 +52,11 @@ namespace PiaojuPrint.Tests
             }
         }
     }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>The compiler's marker for a module initializer, which net48 does not declare.</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    sealed class ModuleInitializerAttribute : Attribute { }
 }
