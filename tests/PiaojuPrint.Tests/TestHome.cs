@@ -15,15 +15,13 @@ namespace PiaojuPrint.Tests
     {
         public static readonly string Dir = Path.Combine(Path.GetTempPath(), "piaoju-tests-" + Guid.NewGuid().ToString("N"));
 
-        static TestHome()
+        /// <summary>Runs when the test assembly loads, before any test can reach the program's data.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Start()
         {
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
         }
-
-        /// <summary>Runs when the test assembly loads, before any test can reach the program's data.</summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Start() { Directory.CreateDirectory(Dir); }
 
         public static string Data { get { return Path.Combine(Dir, "PiaoXiaoYin"); } }
 
