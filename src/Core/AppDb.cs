@@ -445,6 +445,9 @@ CREATE TABLE IF NOT EXISTS snippet (
             Directory.CreateDirectory(Util.BackupDir);
             string file = System.IO.Path.Combine(Util.BackupDir, "piaoju-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".db");
             File.Copy(_path, file, true);
+            // The copy keeps the database's modified time; it gets the time it was made, which the
+            // retention below, 最后备份 and the daily backup check read.
+            File.SetLastWriteTime(file, DateTime.Now);
             int keep = AppConfig.Current.BackupKeepDays;
             foreach (string old in Directory.GetFiles(Util.BackupDir, "piaoju-*.db"))
             {

@@ -238,9 +238,9 @@ namespace PiaojuPrint.UI
                 // This sums the cents of every row returned, not just the selected ones. For
                 // example, 12345 + 100 cents is shown through Util.Yuan as one total.
                 _count.Text = "共 " + _rows.Count + " 张，合计 " + Util.Yuan(_rows.Sum(r => r.AmountCents)) + " 元";
-                // Selecting the first row raises SelectionChanged, which renders its preview
-                // through ShowSelectedPreview.
-                if (_grid.Rows.Count > 0) _grid.Rows[0].Selected = true;
+                // The first row is selected as it is added, before its Tag is set, so its
+                // preview is rendered here through ShowSelectedPreview.
+                if (_grid.Rows.Count > 0) { _grid.Rows[0].Selected = true; ShowSelectedPreview(); }
                 else
                 {
                     // With no rows there may be no selection change to clear the old image, so the

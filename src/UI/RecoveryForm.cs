@@ -29,7 +29,7 @@ namespace PiaojuPrint.UI {
             }
             var close = Ui.Primary("退出", delegate { Close(); }, 116); close.Margin = new Padding(Ui.S(8), 0, 0, 0);
             close.Anchor = AnchorStyles.Top | AnchorStyles.Right; close.Left = Ui.S(592); close.Top = Ui.S(310);
-            Controls.Add(flow); Controls.Add(close);
+            Controls.Add(flow); Controls.Add(close); close.BringToFront();
             var detail = new TextBox { Left = Ui.S(26), Top = Ui.S(360), Width = Ui.S(700), Height = Ui.S(100), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.FixedSingle, Text = ex == null ? "" : ex.ToString(), BackColor = Ui.ReadOnlyBg };
             detail.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             Controls.Add(detail);

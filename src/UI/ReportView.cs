@@ -31,7 +31,6 @@ namespace PiaojuPrint.UI
             Dock = DockStyle.Fill; BackColor = Ui.Bg; Font = Ui.F9;
             // Layout sizes go through Ui.S instead of form auto-scaling.
             AutoScaleMode = AutoScaleMode.None;
-            BuildTopBar();
             // The split must exist before BuildChart and BuildGrid, because both add into its
             // panels.
             _split = new SplitContainer
@@ -41,6 +40,7 @@ namespace PiaojuPrint.UI
                 BorderStyle = BorderStyle.None
             };
             Controls.Add(_split);
+            BuildTopBar();
             BuildCards();
             BuildChart();
             BuildGrid();

@@ -9,7 +9,9 @@ namespace PiaojuPrint.Tests
     /// <summary>AppDb through winsqlite3 (libsqlite3 under Mono), on a fresh database per test.</summary>
     public class DbTests : IDisposable
     {
-        readonly AppDb db = AppDb.Open(Path.Combine(TestHome.NewDir(), "t.db"));
+        readonly string DbFile = Path.Combine(TestHome.NewDir(), "t.db");
+        readonly AppDb db;
+        public DbTests() { db = AppDb.Open(DbFile); }
         public void Dispose() { db.Dispose(); }
 
         static DocData Pay(string payee, long cents, DateTime date, string method = "电汇") =>
@@ -152,7 +154,15 @@ namespace PiaojuPrint.Tests
             Assert.Equal(8, all.Count(d => d.Kind == "payment"));
             Assert.All(all.Where(d => d.Kind == "reimburse"), d => Assert.Equal(d.Items.Sum(i => i.Cents), d.AmountCents));
             Assert.NotEmpty(db.Snippets("reimburse", 300));
+            // a database file last written 40 days ago: its new backup stays, an old backup goes
+            Directory.CreateDirectory(Util.BackupDir);
+            string stale = Path.Combine(Util.BackupDir, "piaoju-20000101-000000.db");
+            File.WriteAllText(stale, "");
+            File.SetLastWriteTime(stale, DateTime.Now.AddDays(-40));
+            File.SetLastWriteTime(DbFile, DateTime.Now.AddDays(-40));
             string file = db.BackupNow();
+            Assert.True(File.Exists(file));
+            Assert.False(File.Exists(stale));
             using (var copy = AppDb.Open(file)) Assert.Equal(12L, copy.Raw.Scalar("SELECT COUNT(*) FROM doc"));
         }
     }

@@ -12,21 +12,6 @@ namespace PiaojuPrint.Tests
     /// <summary>Printing through CUPS to the cups-pdf queue "PDF" that stubs/cups-pdf-printer.sh sets up (.ci/run starts it).</summary>
     public class PrintTests
     {
-        static readonly string Out = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
-
-        static string WaitForNewPdf(string[] before)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                var now = Directory.Exists(Out) ? Directory.GetFiles(Out, "*.pdf").Except(before).ToArray() : new string[0];
-                if (now.Length > 0) { Thread.Sleep(500); return now[0]; }
-                Thread.Sleep(500);
-            }
-            return null;
-        }
-
-        static string[] Existing() { return Directory.Exists(Out) ? Directory.GetFiles(Out, "*.pdf") : new string[0]; }
-
         static string PageCount(string pdf)
         {
             string s = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(pdf));
@@ -38,7 +23,7 @@ namespace PiaojuPrint.Tests
         public void PrintsDocumentsToTheQueue()
         {
             Assert.Contains("PDF", Printing.PrinterNames());
-            var before = Existing();
+            int before = TestHome.LastPrintJob();
             var docs = new List<DocData>
             {
                 new DocData { Kind = "payment", Payee = "打印测试", Bank = "中国银行", AmountCents = 12345, Method = "电汇" },
@@ -49,8 +34,7 @@ namespace PiaojuPrint.Tests
             Assert.True(r.Ok, r.Message);
             Assert.Equal(2, r.Pages);
             Assert.Contains("240×140", r.Mode);
-            string pdf = WaitForNewPdf(before);
-            Assert.NotNull(pdf);
+            string pdf = Assert.Single(TestHome.WaitForPdfs(before, 1));
             Assert.True(new FileInfo(pdf).Length > 1000);
             Assert.Equal("2", PageCount(pdf));
             Assert.False(Printing.Print(new List<DocData>(), d => null, null).Ok);
@@ -59,10 +43,10 @@ namespace PiaojuPrint.Tests
         [Fact]
         public void CalibrationPagePrints()
         {
-            var before = Existing();
+            int before = TestHome.LastPrintJob();
             var r = Printing.PrintCalibration("PDF", "actual", 0);
             Assert.True(r.Ok, r.Message);
-            Assert.NotNull(WaitForNewPdf(before));
+            Assert.Single(TestHome.WaitForPdfs(before, 1));
         }
 
         [Fact]

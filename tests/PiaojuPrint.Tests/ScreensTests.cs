@@ -208,6 +208,8 @@ namespace PiaojuPrint.Tests
                 form.Show("archive"); Pump(300);
                 var a = Get<ArchiveView>(form, "_archive");
                 Assert.Equal(7, Get<List<DocData>>(a, "_rows").Count);
+                // the first row, selected by the query, is previewed
+                Assert.NotNull(Get<PictureBox>(a, "_preview").Image);
                 Get<ComboBox>(a, "_kind").SelectedIndex = 2;
                 Click(a, "查询");
                 Assert.All(Get<List<DocData>>(a, "_rows"), d => Assert.Equal("reimburse", d.Kind));
@@ -284,6 +286,7 @@ namespace PiaojuPrint.Tests
             {
                 form.Show("report"); Pump(300);
                 r = Get<ReportView>(form, "_report");
+                Assert.True(Get<SplitContainer>(r, "_split").Top >= r.Controls.OfType<WrapBar>().Single().Bottom);
                 Click(r, "本月");
                 Click(r, "统计");
                 Assert.Equal(Util.Yuan(1500), Text(r, "_lblTotal"));
@@ -368,16 +371,14 @@ namespace PiaojuPrint.Tests
         [Fact]
         public void ArchivePrintButtonsSendToThePrinterAndLog()
         {
-            string outDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
-            int pdfs = Files(outDir, "*.pdf").Length;
+            int jobs = TestHome.LastPrintJob();
             long[] picked;
             ArchiveView a = ArchiveWithTwoSelected(out picked);
             // "preview first?" No: straight to the printer, then the result box
             Answering(() => Click(a, "批量打印"), "Escape", "Return");
             Assert.Equal(2L, db.Raw.Scalar("SELECT COUNT(DISTINCT doc_id) FROM print_log"));
             Answering(() => Click(a, "空白单据打印"), "Return", "Return");
-            for (int i = 0; i < 40 && Files(outDir, "*.pdf").Length < pdfs + 2; i++) System.Threading.Thread.Sleep(500);
-            Assert.Equal(pdfs + 2, Files(outDir, "*.pdf").Length);
+            Assert.Equal(2, TestHome.WaitForPdfs(jobs, 2).Length);
         }
 
         [Fact]
@@ -388,7 +389,12 @@ namespace PiaojuPrint.Tests
             Answering(() => Application.OnThreadException(new InvalidOperationException("未处理测试异常")), "Tab Tab Tab Tab Return");
             Assert.Contains(Directory.GetFiles(Util.LogDir, "crash-*.txt"), f => File.ReadAllText(f).Contains("未处理测试异常"));
             RecoveryForm rf = null;
-            Run(() => { rf = new RecoveryForm(new Exception("x"), "none.txt"); rf.Show(); Pump(200); });
+            Run(() =>
+            {
+                rf = new RecoveryForm(new Exception("x"), "none.txt"); rf.Show(); Pump(200);
+                var close = All(rf).OfType<Button>().Single(b => b.Text == "退出");
+                Assert.Same(close, rf.GetChildAtPoint(new System.Drawing.Point(close.Left + close.Width / 2, close.Top + close.Height / 2)));
+            });
             int diag = Files(Util.LogDir, "diagnose-*.txt").Length;
             Answering(() => Click(rf, "运行诊断"), "Return");
             Assert.Equal(diag + 1, Files(Util.LogDir, "diagnose-*.txt").Length);
@@ -417,8 +423,7 @@ namespace PiaojuPrint.Tests
         {
             SettingsView s = null;
             string printer = Printing.DefaultPrinterName();
-            string outDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
-            int pdfs = Files(outDir, "*.pdf").Length;
+            int jobs = TestHome.LastPrintJob();
             Run(() =>
             {
                 form.Show("settings"); Pump(300); s = Get<SettingsView>(form, "_settings");
@@ -431,8 +436,7 @@ namespace PiaojuPrint.Tests
             Assert.Null(PrintProfiles.Get(printer));
             Answering(() => Click(s, "检测纸张支持"), "Return");
             Answering(() => Click(s, "测试打印（校准页）"), "Return");
-            for (int i = 0; i < 40 && Files(outDir, "*.pdf").Length <= pdfs; i++) System.Threading.Thread.Sleep(500);
-            Assert.Equal(pdfs + 1, Files(outDir, "*.pdf").Length);
+            Assert.Single(TestHome.WaitForPdfs(jobs, 1));
         }
     }
 }

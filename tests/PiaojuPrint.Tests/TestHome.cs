@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,6 +24,46 @@ namespace PiaojuPrint.Tests
         {
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
+            Environment.SetEnvironmentVariable("CUPS_USER", CupsUser);
+        }
+
+        /// <summary>The run prints as its own CUPS user, so that another program's jobs on the same queue are told apart.</summary>
+        static readonly string CupsUser = "piaoju-tests-" + Path.GetFileName(Dir).Substring(13, 8);
+
+        /// <summary>cups-pdf writes the jobs of a user that this machine does not have here (AnonDirName).</summary>
+        const string AnonPdfDir = "/var/spool/cups-pdf/ANONYMOUS";
+
+        /// <summary>The CUPS id of this run's newest print job, 0 before the first.</summary>
+        public static int LastPrintJob() { return PrintJobs().DefaultIfEmpty().Max(); }
+
+        /// <summary>The CUPS ids of this run's print jobs.</summary>
+        static int[] PrintJobs()
+        {
+            var psi = new ProcessStartInfo("lpstat", "-W all -u " + CupsUser) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(psi))
+            {
+                string o = p.StandardOutput.ReadToEnd();
+                p.WaitForExit(15000);
+                return Regex.Matches(o, @"^\S+-(\d+)\s", RegexOptions.Multiline).Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Waits up to 30 s until this run's print jobs after job <paramref name="after"/> number
+        /// <paramref name="count"/> and cups-pdf has written each; returns the PDFs written so far.
+        /// </summary>
+        public static string[] WaitForPdfs(int after, int count)
+        {
+            string[] pdfs = new string[0];
+            for (int i = 0; i < 60; i++)
+            {
+                int[] jobs = PrintJobs().Where(j => j > after).ToArray();
+                pdfs = jobs.SelectMany(j => Directory.Exists(AnonPdfDir) ? Directory.GetFiles(AnonPdfDir, "*-job_" + j + ".pdf") : new string[0]).ToArray();
+                if (jobs.Length >= count && pdfs.Length >= jobs.Length) break;
+                Thread.Sleep(500);
+            }
+            Thread.Sleep(500);
+            return pdfs;
         }
 
         public static string Data { get { return Path.Combine(Dir, "PiaoXiaoYin"); } }

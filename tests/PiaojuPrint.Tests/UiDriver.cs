@@ -17,6 +17,10 @@ namespace PiaojuPrint.Tests
     public static class UiDriver
     {
         static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+        /// <summary>A control of the UI thread, to reach it while a modal box runs its own loop.</summary>
+        static Control invoker;
+        /// <summary>Set when the UI thread has not come back from an action in time.</summary>
+        static string stuck;
 
         static UiDriver()
         {
@@ -25,15 +29,15 @@ namespace PiaojuPrint.Tests
             t.Start();
         }
 
-        /// <summary>Runs the action on the UI thread and rethrows what it throws.</summary>
-        public static void Run(Action a)
+        /// <summary>Runs the action on the UI thread and rethrows what it throws; fails if it has not finished within the bound.</summary>
+        public static void Run(Action a, int seconds = 120)
         {
+            if (stuck != null) throw new TimeoutException(stuck);
             Exception err = null;
-            using (var done = new ManualResetEventSlim())
-            {
-                Work.Add(() => { try { a(); } catch (Exception ex) { err = ex; } finally { done.Set(); } });
-                done.Wait();
-            }
+            var done = new ManualResetEventSlim();
+            Work.Add(() => { try { a(); } catch (Exception ex) { err = ex; } finally { done.Set(); } });
+            if (!done.Wait(TimeSpan.FromSeconds(seconds)))
+                throw new TimeoutException(stuck = "the UI thread has not finished an action within " + seconds + " s");
             if (err != null) throw new Exception(err.Message, err);
         }
 
@@ -67,48 +71,93 @@ namespace PiaojuPrint.Tests
             All(root).OfType<Button>().First(b => b.Text == text).PerformClick();
         }
 
+        /// <summary>Runs a bash command line and returns its output; a command that outlives 15 s is killed.</summary>
         static string Sh(string cmd)
         {
             var psi = new ProcessStartInfo("bash", "-c \"" + cmd.Replace("\"", "\\\"") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
+            using (var p = Process.Start(psi))
+            {
+                var o = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(15000)) try { p.Kill(); } catch (InvalidOperationException) { }
+                return o.Wait(1000) ? o.Result : "";
+            }
         }
 
+        /// <summary>The shown top-level windows, leaving out the xmessage windows of the stand-ins in stubs/bin.</summary>
         static string[] TopWindows()
         {
-            return Sh("for w in $(xdotool search --maxdepth 1 --name . 2>/dev/null); do echo $w; done").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            return Sh("xdotool search --maxdepth 1 --onlyvisible --name . 2>/dev/null | grep -vxF -f <(xdotool search --maxdepth 1 --classname xmessage 2>/dev/null; echo none)")
+                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        static void Press(string answer)
+        {
+            foreach (string step in answer.Split(' '))
+                Sh(step.StartsWith("type:") ? "xdotool type --delay 20 '" + step.Substring(5) + "'" : "xdotool key " + step);
         }
 
         /// <summary>
         /// Runs the action on the UI thread; each window that opens meanwhile is answered in turn
         /// with the next of the given key strokes (xdotool syntax, e.g. "Return", "Escape",
-        /// "type:/tmp/a.xlsx", "ctrl+a type:/tmp/a.xlsx Return" as one answer).
+        /// "type:/tmp/a.xlsx", "ctrl+a type:/tmp/a.xlsx Return" as one answer). A window still
+        /// shown 3 s after its answer is answered again; one still shown 20 s after its first
+        /// answer is closed, with the forms the action opened, and the call fails naming it.
         /// </summary>
         public static void Answering(Action act, params string[] answers)
         {
             var before = new HashSet<string>(TopWindows());
+            Form[] formsBefore = null;
             int next = 0;
             bool done = false;
+            string failure = null;
             var presser = new Thread(() =>
             {
-                var seen = new HashSet<string>();
+                var answer = new Dictionary<string, string>();
+                var first = new Dictionary<string, DateTime>();
+                var last = new Dictionary<string, DateTime>();
                 while (!Volatile.Read(ref done))
                 {
                     Thread.Sleep(400);
                     foreach (string w in TopWindows())
                     {
-                        if (before.Contains(w) || seen.Contains(w) || Volatile.Read(ref done)) continue;
-                        Thread.Sleep(500);
-                        string a = next < answers.Length ? answers[next] : "Return";
-                        foreach (string step in a.Split(' '))
-                            Sh(step.StartsWith("type:") ? "xdotool type --delay 20 '" + step.Substring(5) + "'" : "xdotool key " + step);
-                        next++;
-                        seen.Add(w);
+                        if (before.Contains(w) || Volatile.Read(ref done)) continue;
+                        if (!answer.ContainsKey(w))
+                        {
+                            Thread.Sleep(500);
+                            answer[w] = next < answers.Length ? answers[next] : "Return";
+                            next++;
+                            first[w] = DateTime.Now;
+                        }
+                        else if ((DateTime.Now - last[w]).TotalSeconds < 3) continue;
+                        else if ((DateTime.Now - first[w]).TotalSeconds > 20)
+                        {
+                            if (failure == null)
+                            {
+                                failure = "window \"" + Sh("xdotool getwindowname " + w).Trim() + "\" was still open 20 s after its answer \"" + answer[w] + "\"; closed it";
+                                invoker.BeginInvoke(new Action(() =>
+                                {
+                                    foreach (Form f in Application.OpenForms.Cast<Form>().Except(formsBefore).Reverse().ToArray()) f.Close();
+                                }));
+                            }
+                            continue;
+                        }
+                        Press(answer[w]);
+                        last[w] = DateTime.Now;
                     }
                 }
             }) { IsBackground = true };
-            presser.Start();
-            try { Run(act); }
-            finally { Volatile.Write(ref done, true); presser.Join(); }
+            try
+            {
+                Run(() =>
+                {
+                    if (invoker == null) { invoker = new Control(); GC.KeepAlive(invoker.Handle); }
+                    formsBefore = Application.OpenForms.Cast<Form>().ToArray();
+                    presser.Start();
+                    act();
+                });
+            }
+            finally { Volatile.Write(ref done, true); if (presser.IsAlive) presser.Join(30000); }
+            if (failure != null) throw new TimeoutException(failure);
         }
     }
 }
