@@ -111,12 +111,22 @@ namespace PiaojuPrint.Core
         }
 
         // ---------- 打开文件 / 目录 ----------
+        /// <summary>
+        /// The shell's "open" for a folder or a file. Mono does not hand such a start on to xdg-open
+        /// (a folder fails, a file is run as a program), so under Mono it goes to xdg-open directly.
+        /// </summary>
+        static ProcessStartInfo ShellOpen(string path)
+        {
+            if (Type.GetType("Mono.Runtime") == null) return new ProcessStartInfo(path) { UseShellExecute = true };
+            return new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false };
+        }
+
         public static void OpenFolder(string dir)
         {
             try
             {
                 Directory.CreateDirectory(dir);
-                Process.Start(new ProcessStartInfo(dir) { UseShellExecute = true });
+                Process.Start(ShellOpen(dir));
             }
             catch (Exception ex) { Log("open", dir + ": " + ex.Message); }
         }
@@ -125,7 +135,7 @@ namespace PiaojuPrint.Core
         {
             try
             {
-                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+                Process.Start(ShellOpen(path));
                 return true;
             }
             catch (Exception ex) { Log("open", path + ": " + ex.Message); return false; }

@@ -132,7 +132,8 @@ namespace PiaojuPrint.Tests
         public void StressReportIsComplete()
         {
             string f = Out("stress.txt"), o;
-            TestHome.Run(out o, "--stress", "2", f);
+            int code = TestHome.Run(out o, "--stress", "2", f);
+            Assert.True(File.Exists(f), "no report, exit " + code + ": " + o);
             string s = File.ReadAllText(f);
             Assert.Contains("切换总数：10", s);
             Assert.Contains("STRESS P", s.Replace("STRESS FAILED", "STRESS P"));

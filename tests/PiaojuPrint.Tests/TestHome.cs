@@ -42,9 +42,9 @@ namespace PiaojuPrint.Tests
             var psi = new ProcessStartInfo("lpstat", "-W all -u " + CupsUser) { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(psi))
             {
-                string o = p.StandardOutput.ReadToEnd();
+                var o = p.StandardOutput.ReadToEndAsync();
                 p.WaitForExit(15000);
-                return Regex.Matches(o, @"^\S+-(\d+)\s", RegexOptions.Multiline).Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+                return Regex.Matches(o.Wait(1000) ? o.Result : "", @"^\S+-(\d+)\s", RegexOptions.Multiline).Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
             }
         }
 
@@ -86,9 +86,10 @@ namespace PiaojuPrint.Tests
             psi.EnvironmentVariables["XDG_DATA_HOME"] = Dir;
             using (var p = Process.Start(psi))
             {
-                string err = p.StandardError.ReadToEndAsync().Result;
-                output = p.StandardOutput.ReadToEnd();
+                var err = p.StandardError.ReadToEndAsync();
+                var o = p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(300000)) { p.Kill(); throw new TimeoutException(string.Join(" ", args)); }
+                output = (o.Wait(10000) ? o.Result : "") + (err.Wait(1000) ? err.Result : "");
                 return p.ExitCode;
             }
         }
