@@ -32,7 +32,7 @@ namespace PiaojuPrint.UI
             // Layout sizes go through Ui.S instead of form auto-scaling.
             AutoScaleMode = AutoScaleMode.None;
             // The split must exist before BuildChart and BuildGrid, because both add into its
-            // panels.
+            // panels. It is added before the bar and the cards, so docking lays it out below them.
             _split = new SplitContainer
             {
                 Dock = DockStyle.Fill, Orientation = Orientation.Vertical,
