@@ -43,8 +43,7 @@ namespace PiaojuPrint.Tests
             using (var p = Process.Start(psi))
             {
                 var o = p.StandardOutput.ReadToEndAsync();
-                p.WaitForExit(15000);
-                return Regex.Matches(o.Wait(1000) ? o.Result : "", @"^\S+-(\d+)\s", RegexOptions.Multiline).Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+                return Regex.Matches(o.Wait(15000) ? o.Result : "", @"^\S+-(\d+)\s", RegexOptions.Multiline).Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
             }
         }
 

@@ -71,15 +71,19 @@ namespace PiaojuPrint.Tests
             All(root).OfType<Button>().First(b => b.Text == text).PerformClick();
         }
 
-        /// <summary>Runs a bash command line and returns its output; a command that outlives 15 s is killed.</summary>
+        /// <summary>
+        /// Runs a bash command line and returns its output, read to its end (killed after 15 s). It
+        /// does not wait for the exit: Mono reaps a child only on its finalizer thread, and a busy
+        /// finalizer thread must not stop the answers.
+        /// </summary>
         static string Sh(string cmd)
         {
             var psi = new ProcessStartInfo("bash", "-c \"" + cmd.Replace("\"", "\\\"") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(psi))
             {
                 var o = p.StandardOutput.ReadToEndAsync();
-                if (!p.WaitForExit(15000)) try { p.Kill(); } catch (InvalidOperationException) { }
-                return o.Wait(1000) ? o.Result : "";
+                if (!o.Wait(15000)) try { p.Kill(); } catch (InvalidOperationException) { }
+                return o.IsCompleted ? o.Result : "";
             }
         }
 
