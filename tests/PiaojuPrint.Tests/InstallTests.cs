@@ -25,7 +25,7 @@ namespace PiaojuPrint.Tests
             {
                 // Return presses the default button: OK, or Yes in a Yes/No confirmation.
                 for (int i = 0; i < 60 && !p.WaitForExit(1000); i++)
-                    using (var k = Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false })) k.WaitForExit(15000);
+                    UiDriver.Sh("xdotool key Return");
                 Assert.True(p.HasExited);
                 return p.ExitCode;
             }

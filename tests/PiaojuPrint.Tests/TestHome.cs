@@ -39,12 +39,7 @@ namespace PiaojuPrint.Tests
         /// <summary>The CUPS ids of this run's print jobs.</summary>
         static int[] PrintJobs()
         {
-            var psi = new ProcessStartInfo("lpstat", "-W all -u " + CupsUser) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var p = Process.Start(psi))
-            {
-                var o = p.StandardOutput.ReadToEndAsync();
-                return Regex.Matches(o.Wait(15000) ? o.Result : "", @"^\S+-(\d+)\s", RegexOptions.Multiline).Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
-            }
+            return Regex.Matches(UiDriver.Sh("lpstat -W all -u " + CupsUser), @"^\S+-(\d+)\s", RegexOptions.Multiline).Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace PiaojuPrint.Tests
         /// does not wait for the exit: Mono reaps a child only on its finalizer thread, and a busy
         /// finalizer thread must not stop the answers.
         /// </summary>
-        static string Sh(string cmd)
+        public static string Sh(string cmd)
         {
             var psi = new ProcessStartInfo("bash", "-c \"" + cmd.Replace("\"", "\\\"") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(psi))
