@@ -409,6 +409,7 @@ namespace PiaojuPrint
             // Clearing runs only when the second argument is exactly "yes". Anything else exits
             // with 3 without touching the database.
             if (args.Length < 2 || args[1] != "yes") return 3;
+            AttachConsole(-1);
             try
             {
                 using (var db = AppDb.OpenDefault())

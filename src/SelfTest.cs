@@ -361,7 +361,8 @@ namespace PiaojuPrint
                           10, 10, 10, 10, false))
                 {
                     var box = InkBox(bmp);
-                    var full = InkBox(PageRender.Render("payment", styleLayout, doc, 96));
+                    Rectangle full;
+                    using (var plain = PageRender.Render("payment", styleLayout, doc, 96)) full = InkBox(plain);
                     // A driver-reported printable area with 4.25 mm edges must not move or shrink
                     // the output compared with the plain render.
                     Check("驱动小边距仍 1:1 输出", Math.Abs(box.X - full.X) <= 3 && Math.Abs(box.Y - full.Y) <= 3

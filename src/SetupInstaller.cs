@@ -99,7 +99,8 @@ namespace PiaojuPrint
                     UseShellExecute = false,
                     WindowStyle = ProcessWindowStyle.Hidden
                 });
-                Util.Info("已卸载。数据目录：" + Util.AppRoot + (purge ? "（已删除）" : "（保留）"));
+                // A data folder still there after the purge was not deleted (a file in use, say).
+                Util.Info("已卸载。数据目录：" + Util.AppRoot + (purge ? (Directory.Exists(Util.AppRoot) ? "（未能删除，请手动删除）" : "（已删除）") : "（保留）"));
                 return 0;
             }
             catch (Exception ex)

@@ -359,11 +359,13 @@ CREATE TABLE IF NOT EXISTS snippet (
             return (int)L(Raw.Scalar("SELECT COUNT(*) FROM doc WHERE doc_date>=? AND doc_date<=?" + KindCond(kind, args), args.ToArray()));
         }
 
-        public List<MonthStat> Monthly(DateTime from, DateTime to)
+        /// <summary>按月汇总；kind 为空时两种单据都算。</summary>
+        public List<MonthStat> Monthly(DateTime from, DateTime to, string kind = null)
         {
+            var args = new List<object> { Day(from), Day(to) };
             return Raw.Select("SELECT substr(doc_date,1,7) m, COUNT(*), SUM(CASE WHEN kind='payment' THEN amount_cents ELSE 0 END)," +
-                              " SUM(CASE WHEN kind='reimburse' THEN amount_cents ELSE 0 END) FROM doc WHERE doc_date>=? AND doc_date<=? GROUP BY m ORDER BY m",
-                              Day(from), Day(to))
+                              " SUM(CASE WHEN kind='reimburse' THEN amount_cents ELSE 0 END) FROM doc WHERE doc_date>=? AND doc_date<=?" + KindCond(kind, args) + " GROUP BY m ORDER BY m",
+                              args.ToArray())
                 .Select(r => new MonthStat { Month = S(r[0]), Count = (int)L(r[1]), PayCents = L(r[2]), ReimbCents = L(r[3]) }).ToList();
         }
 

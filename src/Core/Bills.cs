@@ -326,13 +326,13 @@ namespace PiaojuPrint.Core
 
         /// <summary>
         /// Returns the width in pixels, not millimetres. Callers divide by S. Widths are cached by
-        /// text, font name and size.
+        /// text, font name, size and style.
         /// </summary>
         public float Measure(string text, FontSpec spec)
         {
             if (string.IsNullOrEmpty(text)) return 0;
             var f = GetFont(spec);
-            string key = text + "|" + f.Name + "|" + f.SizeInPoints.ToString("0.##");
+            string key = text + "|" + f.Name + "|" + f.SizeInPoints.ToString("0.##") + "|" + f.Style;
             float w;
             if (_widths.TryGetValue(key, out w)) return w;
             using (var sf = new StringFormat(StringFormatFlags.NoWrap | StringFormatFlags.NoClip))
@@ -509,13 +509,15 @@ namespace PiaojuPrint.Core
                 G.DrawRectangle(p, left, top, s, s);
             if (filled)
             {
-                using (var b = new SolidBrush(Ink))
-                    G.DrawLine(new Pen(Ink, (float)Math.Max(1.2, Px(0.45))),
+                using (var tick = new Pen(Ink, (float)Math.Max(1.2, Px(0.45))))
+                {
+                    G.DrawLine(tick,
                                left + s * 0.15f, top + s * 0.55f,
                                left + s * 0.42f, top + s * 0.82f);
-                G.DrawLine(new Pen(Ink, (float)Math.Max(1.2, Px(0.45))),
-                           left + s * 0.42f, top + s * 0.82f,
-                           left + s * 0.88f, top + s * 0.18f);
+                    G.DrawLine(tick,
+                               left + s * 0.42f, top + s * 0.82f,
+                               left + s * 0.88f, top + s * 0.18f);
+                }
             }
         }
 

@@ -161,8 +161,8 @@ namespace PiaojuPrint.Core
 
         /// <summary>
         /// Returns false and leaves cfg untouched when the printer has no profile. Empty string
-        /// fields keep the cfg value, while numeric fields always overwrite it. Paper source is not
-        /// copied into cfg.
+        /// fields keep the cfg value, while numeric fields always overwrite it. Paper source is
+        /// copied too, so a later save from cfg keeps this printer's tray.
         /// </summary>
         public static bool ApplyTo(AppConfig cfg, string printer)
         {
@@ -174,6 +174,8 @@ namespace PiaojuPrint.Core
             cfg.PrintRotation = p.Rotation;
             cfg.PrintOffsetX = p.OffsetX;
             cfg.PrintOffsetY = p.OffsetY;
+            cfg.PrintSourceKind = p.SourceKind;
+            cfg.PrintSourceName = p.SourceName ?? "";
             cfg.MarginTop = p.MarginTop;
             cfg.MarginBottom = p.MarginBottom;
             cfg.MarginLeft = p.MarginLeft;
@@ -228,8 +230,8 @@ namespace PiaojuPrint.Core
         }
 
         /// <summary>
-        /// The new profile gets no paper source from cfg, so it keeps SourceKind 0 and an empty
-        /// SourceName. MakeOptions will then use those values for this printer.
+        /// The new profile takes cfg's paper source too, since MakeOptions uses the profile's
+        /// source for this printer.
         /// </summary>
         public static void SaveFromConfig(AppConfig cfg, string printer)
         {
@@ -242,6 +244,8 @@ namespace PiaojuPrint.Core
                 Rotation = cfg.PrintRotation,
                 OffsetX = cfg.PrintOffsetX,
                 OffsetY = cfg.PrintOffsetY,
+                SourceKind = cfg.PrintSourceKind,
+                SourceName = cfg.PrintSourceName ?? "",
                 MarginTop = cfg.MarginTop,
                 MarginBottom = cfg.MarginBottom,
                 MarginLeft = cfg.MarginLeft,

@@ -451,6 +451,8 @@ namespace PiaojuPrint.Core
                 // StandardPrintController suppresses the progress dialog for file output,
                 // regardless of the Silent option.
                 pd.PrintController = new StandardPrintController();
+                // A file left by an earlier run is removed first, so only this print can make it.
+                if (System.IO.File.Exists(file)) System.IO.File.Delete(file);
                 pd.Print();
 
                 // Success here depends on the output file existing after Print returns; Print

@@ -128,7 +128,7 @@ namespace PiaojuPrint.Core
                 Directory.CreateDirectory(dir);
                 Process.Start(ShellOpen(dir));
             }
-            catch (Exception ex) { Log("open", dir + ": " + ex.Message); }
+            catch (Exception ex) { Log("open", dir + ": " + ex.Message); throw; }
         }
 
         public static bool TryOpenFile(string path)

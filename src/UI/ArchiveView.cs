@@ -245,8 +245,7 @@ namespace PiaojuPrint.UI
                 {
                     // With no rows there may be no selection change to clear the old image, so the
                     // preview is cleared here directly.
-                    _preview.Image = null;
-                    _previewEmpty.Visible = true;
+                    ClearPreview();
                 }
                 if (_empty != null) _empty.Visible = _grid.Rows.Count == 0;
                 if (_previewEmpty != null) _previewEmpty.Visible = _grid.SelectedRows.Count == 0;
@@ -269,8 +268,7 @@ namespace PiaojuPrint.UI
         {
             if (_grid.SelectedRows.Count == 0)
             {
-                _preview.Image = null;
-                if (_previewEmpty != null) _previewEmpty.Visible = true;
+                ClearPreview();
                 return;
             }
             DocData d = _grid.SelectedRows[0].Tag as DocData;
@@ -298,7 +296,17 @@ namespace PiaojuPrint.UI
                 _preview.Image = PageRender.Render(full.Kind, LayoutOf(full.Kind), full, dpi);
                 if (prev != null) prev.Dispose();
             }
-            catch (Exception ex) { Util.Log("archive-preview", ex.Message); }
+            // A page that cannot be drawn leaves no earlier page standing in for it.
+            catch (Exception ex) { Util.Log("archive-preview", ex.Message); ClearPreview(); }
+        }
+
+        /// <summary>Empties the preview, releasing the page shown, and shows the hint.</summary>
+        private void ClearPreview()
+        {
+            Image prev = _preview.Image;
+            _preview.Image = null;
+            if (prev != null) prev.Dispose();
+            if (_previewEmpty != null) _previewEmpty.Visible = true;
         }
 
         private object LayoutOf(string kind)
@@ -457,7 +465,7 @@ namespace PiaojuPrint.UI
 
         private void PrintBlank()
         {
-            Form dlg = new Form
+            using Form dlg = new Form
             {
                 Text = "打印空白单据",
                 Width = Ui.S(400), Height = Ui.S(232),

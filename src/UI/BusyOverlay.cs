@@ -57,15 +57,15 @@ namespace PiaojuPrint.UI {
                     g.FillRectangle(acc, 0, 0, Width, Ui.S(3));
                 // 主文字
                 using (var f = new Font(Ui.F10.FontFamily, 10f, FontStyle.Bold))
-                using (var b = new SolidBrush(Ui.Ink)) {
-                    var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                using (var b = new SolidBrush(Ui.Ink))
+                using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) {
                     // The main text is centred in the area above the bottom 18 scaled pixels,
                     // leaving room for the subtitle line.
                     g.DrawString(_main.Text, f, b, new RectangleF(0, 0, Width, Height - Ui.S(18)), sf);
                 }
                 // 副文字
-                using (var b = new SolidBrush(Ui.Sub)) {
-                    var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                using (var b = new SolidBrush(Ui.Sub))
+                using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) {
                     // The subtitle sits in a 20-pixel band that starts 28 scaled pixels above the
                     // bottom.
                     g.DrawString("请稍候，界面正在刷新", Ui.F8, b, new RectangleF(0, Height - Ui.S(28), Width, Ui.S(20)), sf);

@@ -866,6 +866,8 @@ namespace PiaojuPrint.UI
                     if (!string.IsNullOrWhiteSpace(bank) && string.IsNullOrWhiteSpace(_pBank!.Text)) _pBank!.Text = bank;
                     if (!string.IsNullOrWhiteSpace(acct) && string.IsNullOrWhiteSpace(_pAccount!.Text)) _pAccount!.Text = acct;
                     _suppress = false;
+                    // The filled boxes still reach the preview.
+                    SchedulePreview();
                 }
             }
             catch (Exception ex) { Util.Log("payee", ex.Message); }
@@ -998,7 +1000,7 @@ namespace PiaojuPrint.UI
             catch (Exception ex) { Util.Log("save", ex.ToString()); Util.Error("保存失败：" + ex.Message); return false; }
         }
 
-        static string? Validate(DocData d)
+        string? Validate(DocData d)
         {
             if (d.Kind == "payment")
             {
@@ -1018,13 +1020,26 @@ namespace PiaojuPrint.UI
                 if (d.Items.Count > 5) return "一张报销单最多 5 行明细。";
                 foreach (DocItem it in d.Items)
                 {
-                    // IndexOf finds the first equal item. If DocItem compares by value, two
-                    // identical rows would both be reported as the earlier row number.
-                    if (string.IsNullOrWhiteSpace(it.Text)) return "第 " + (d.Items.IndexOf(it) + 1) + " 行缺少“用途”。";
-                    if (it.Cents <= 0) return "第 " + (d.Items.IndexOf(it) + 1) + " 行金额必须大于 0。";
+                    // The row named is the one on screen, counted past the blank rows that
+                    // Collect drops.
+                    if (string.IsNullOrWhiteSpace(it.Text)) return "第 " + ScreenRow(d.Items.IndexOf(it)) + " 行缺少“用途”。";
+                    if (it.Cents <= 0) return "第 " + ScreenRow(d.Items.IndexOf(it)) + " 行金额必须大于 0。";
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// The on-screen row (1-based) of item k: Collect keeps only the rows with text or an
+        /// amount, so item k is the k-th of those rows.
+        /// </summary>
+        int ScreenRow(int k)
+        {
+            int kept = 0;
+            for (int i = 0; i < 5; i++)
+                if (_itemText[i]!.Text.Trim().Length > 0 || Util.ToCents(Util.ParseYuan(_itemAmount[i]!.Text)) != 0)
+                    if (kept++ == k) return i + 1;
+            return k + 1;
         }
 
         public void PrintCurrent() { SaveAndPrint(); }

@@ -125,6 +125,8 @@ namespace PiaojuPrint.UI
             _statusRight = new Label { AutoSize = true, Font = Ui.F8, ForeColor = Color.FromArgb(150, 160, 175), BackColor = Color.Transparent, Text = "Alt+1…5 切换菜单　F1 帮助　Ctrl+N 新建" };
             _statusBar.Controls.Add(_statusLeft);
             _statusBar.Controls.Add(_statusRight);
+            // 右侧提示置于顶层，否则铺满的左侧标签会盖住它
+            _statusRight.BringToFront();
             // 右侧快捷键提示紧贴面板右边缘（尺寸变化或句柄创建后重新计算）
             EventHandler layout = delegate(object s, EventArgs e)
             {

@@ -107,8 +107,8 @@ namespace PiaojuPrint.UI
         {
             try
             {
-                // BeginUpdate stops a repaint for every added row. EndUpdate is skipped if an
-                // exception is thrown inside the loop.
+                // BeginUpdate stops a repaint for every added row. EndUpdate runs in finally, so
+                // the list repaints again after a failure too.
                 _list.BeginUpdate();
                 _list.Items.Clear();
                 foreach (string[] row in _db.Payees(500))
@@ -119,9 +119,9 @@ namespace PiaojuPrint.UI
                     it.SubItems.Add(row[3]);
                     _list.Items.Add(it);
                 }
-                _list.EndUpdate();
             }
             catch (Exception ex) { Util.Log("payeemgr", ex.ToString()); }
+            finally { _list.EndUpdate(); }
         }
 
         private void FillForm()

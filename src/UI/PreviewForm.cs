@@ -41,8 +41,9 @@ namespace PiaojuPrint.UI {
             BuildInfoPanel();
             BuildAdjustBar();
             BuildNavBar();
-            // KeyPreview routes these keys to the form before the focused button; arrows nudge by
-            // 0.5 mm, matching the adjust bar.
+            // KeyPreview routes these keys to the form before the focused control, and
+            // ProcessDialogKey hands on the arrows a button would take; arrows nudge by 0.5 mm,
+            // matching the adjust bar.
             KeyDown += (s, e) => {
                 if (e.KeyCode == Keys.Left) { Nudge(-0.5, 0); return; }
                 if (e.KeyCode == Keys.Right) { Nudge(0.5, 0); return; }
@@ -278,5 +279,18 @@ namespace PiaojuPrint.UI {
         /// Only calls the base class; fit re-rendering is handled by the PictureBox Resize handler.
         /// </summary>
         protected override void OnResize(EventArgs e) { base.OnResize(e); }
+        /// <summary>
+        /// A focused button takes the arrow keys as dialog keys that move the focus, and they never
+        /// reach KeyDown; here they are handed to KeyDown, so they nudge as with any focus.
+        /// </summary>
+        protected override bool ProcessDialogKey(Keys keyData) {
+            if (keyData == Keys.Left || keyData == Keys.Right || keyData == Keys.Up || keyData == Keys.Down) { OnKeyDown(new KeyEventArgs(keyData)); return true; }
+            return base.ProcessDialogKey(keyData);
+        }
+        /// <summary>The last rendered page is released with the form.</summary>
+        protected override void Dispose(bool disposing) {
+            if (disposing && _pic != null && _pic.Image != null) { var img = _pic.Image; _pic.Image = null; img.Dispose(); }
+            base.Dispose(disposing);
+        }
     }
 }

@@ -19,9 +19,9 @@ namespace PiaojuPrint.UI {
                 "\r\n\r\n可以尝试：\r\n  1) 检查数据目录是否可写（见下方“打开数据目录”）；\r\n  2) 查看日志定位原因；\r\n  3) 运行“诊断”并保存结果，便于技术支持排查；\r\n  4) 若数据损坏，可从 backup 目录恢复最近的备份。" };
             Controls.Add(msg);
             var flow = new FlowLayoutPanel { Left = Ui.S(26), Top = Ui.S(310), Width = Ui.S(700), Height = Ui.S(40), FlowDirection = FlowDirection.LeftToRight, WrapContents = false, BackColor = Color.Transparent };
-            // Each action's exception is caught and logged, so a failing button cannot raise a
-            // second crash from the recovery window.
-            Action<string, Action> add = (t, a) => { var b = Ui.Secondary(t, delegate { try { a(); } catch (Exception e) { Util.Log("recovery", e.Message); } }, 116); b.Margin = new Padding(0, 0, Ui.S(8), 0); flow.Controls.Add(b); };
+            // Each action's exception is caught, logged and shown, so a failing button tells the
+            // user without raising a second crash from the recovery window.
+            Action<string, Action> add = (t, a) => { var b = Ui.Secondary(t, delegate { try { a(); } catch (Exception e) { Util.Log("recovery", e.Message); Util.Error(t + "失败：" + e.Message); } }, 116); b.Margin = new Padding(0, 0, Ui.S(8), 0); flow.Controls.Add(b); };
             foreach (var p in new[] { new[] { "查看日志", "log" }, new[] { "打开数据目录", "data" }, new[] { "运行诊断", "diag" }, new[] { "重试启动", "retry" } }) {
                 // Copied to a loop-local variable so each lambda captures its own action key.
                 var what = p[1];

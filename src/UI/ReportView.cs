@@ -22,6 +22,8 @@ namespace PiaojuPrint.UI
 
         long _paySum, _reiSum;
         int _count;
+        // The period of the last query, which the export names.
+        DateTime _queriedFrom, _queriedTo;
         List<StatRow> _stats = new List<StatRow>();
         List<MonthStat> _months = new List<MonthStat>();
 
@@ -278,6 +280,7 @@ namespace PiaojuPrint.UI
             {
                 DateTime f = _from.Value.Date, t = _to.Value.Date;
                 string kind = KindFilter;
+                _queriedFrom = f; _queriedTo = t;
                 _count = _db.CountInRange(kind, f, t);
                 // When a single type is chosen, the other type's sum is forced to 0 rather than
                 // queried, so the total card below shows only the chosen type.
@@ -288,7 +291,7 @@ namespace PiaojuPrint.UI
                 _lblRei.Text = Util.Yuan(_reiSum);
                 _lblTotal.Text = Util.Yuan(_paySum + _reiSum);
 
-                _months = _db.Monthly(f, t);
+                _months = _db.Monthly(f, t, kind);
 
                 _stats.Clear();
                 _grid.Rows.Clear();
@@ -387,7 +390,7 @@ namespace PiaojuPrint.UI
                             Headers = new List<string> { "项目", "数值" },
                             Widths = new[] { 24, 20 }
                         };
-                        sheet2.Rows.Add(new object[] { "统计期间", _from.Value.ToString("yyyy-MM-dd") + " 至 " + _to.Value.ToString("yyyy-MM-dd") });
+                        sheet2.Rows.Add(new object[] { "统计期间", _queriedFrom.ToString("yyyy-MM-dd") + " 至 " + _queriedTo.ToString("yyyy-MM-dd") });
                         sheet2.Rows.Add(new object[] { "单据张数", _count });
                         sheet2.Rows.Add(new object[] { "付款合计（元）", Math.Round(_paySum / 100.0m, 2) });
                         sheet2.Rows.Add(new object[] { "报销合计（元）", Math.Round(_reiSum / 100.0m, 2) });

@@ -32,13 +32,13 @@ namespace PiaojuPrint.UI
                         // the 4 to 59 frame.
                         for (int i = 1; i <= 4; i++) g.DrawLine(pen, 4, 4 + i * 12, 59, 4 + i * 12);
                     }
-                    using (SolidBrush white = new SolidBrush(Color.White))
+                    using (SolidBrush ink = new SolidBrush(Ui.Ink))
                     using (Font font = new Font("Microsoft YaHei", 28f, FontStyle.Bold))
                     {
                         StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                        // The white glyph is drawn over the ruled grid and centred in a rectangle
-                        // from y 18 to 62.
-                        g.DrawString("票", font, white, new RectangleF(8f, 18f, 48f, 44f), sf);
+                        // The dark glyph is drawn over the ruled grid on the white ground and
+                        // centred in a rectangle from y 18 to 62.
+                        g.DrawString("票", font, ink, new RectangleF(8f, 18f, 48f, 44f), sf);
                     }
                 }
                 // The icon is created from an HICON handle, so it remains usable after the bitmap

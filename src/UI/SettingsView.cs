@@ -789,7 +789,14 @@ namespace PiaojuPrint.UI
                     Util.Info("已恢复备份。为确保数据一致，程序将退出，请重新启动。");
                     Application.Exit();
                 }
-                catch (Exception ex) { Util.Error("恢复失败：" + ex.Message); }
+                catch (Exception ex)
+                {
+                    // Once the database is closed the program cannot go on with it, so a failed
+                    // copy exits as a restore does.
+                    bool closed = _db.Raw.Handle == IntPtr.Zero;
+                    Util.Error("恢复失败：" + ex.Message + (closed ? "\n程序将退出，请重新启动。" : ""));
+                    if (closed) Application.Exit();
+                }
             }
         }
 
@@ -849,7 +856,7 @@ namespace PiaojuPrint.UI
             int kind = 0;
             if (i >= 0)
             {
-                name = text.Substring(0, i).Trim();
+                name = text.Substring(0, i).TrimEnd(' ', '[', '（', '(').Trim();
                 // Closing brackets of either width are trimmed before parsing. If parsing fails,
                 // kind stays 0, which means driver default.
                 int.TryParse(text.Substring(i + 6).Trim().TrimEnd(']', ' ', '）', ')'), out kind);
@@ -931,6 +938,9 @@ namespace PiaojuPrint.UI
             try
             {
                 PrintProfile p = PrintProfiles.Get(CurrentPrinterName());
+                // The tray list is rebuilt for this printer first, so the preset's tray is chosen
+                // from its own list.
+                FillSources();
                 if (p != null)
                 {
                     // Only fields present in the profile are copied to the controls; without a
@@ -952,7 +962,6 @@ namespace PiaojuPrint.UI
                     _mRight.Value = (decimal)PrintGeometry.ClampMargin(p.MarginRight);
                 }
                 UpdateProfileInfo();
-                FillSources();
                 DetectPaper();
             }
             catch (Exception ex) { Util.Log("profile", ex.Message); }
@@ -993,6 +1002,9 @@ namespace PiaojuPrint.UI
                 _cfg.MarginBottom = (double)_mBottom.Value;
                 _cfg.MarginLeft = (double)_mLeft.Value;
                 _cfg.MarginRight = (double)_mRight.Value;
+                var src = ParseSource(_source.SelectedIndex <= 0 ? "" : Convert.ToString(_source.SelectedItem));
+                _cfg.PrintSourceKind = src.Item1;
+                _cfg.PrintSourceName = src.Item2;
                 PrintProfiles.SaveFromConfig(_cfg, name);
                 UpdateProfileInfo();
                 Util.Info("已保存该打印机的打印预设。");

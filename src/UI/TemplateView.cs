@@ -146,9 +146,12 @@ namespace PiaojuPrint.UI
             try
             {
                 // Everything is rebuilt on a form switch because each form has a different set of
-                // rows. Clearing removes the old controls, but their handlers still reference the
-                // getter and setter lambdas until they are collected.
+                // rows. The old controls are removed and disposed, so their window handles do not
+                // pile up with each rebuild.
+                var old = new Control[_paramHost.Controls.Count];
+                _paramHost.Controls.CopyTo(old, 0);
                 _paramHost.Controls.Clear();
+                foreach (var c in old) c.Dispose();
 
                 var stack = Ui.Stack();
                 _paramHost.Controls.Add(stack);
@@ -533,10 +536,10 @@ namespace PiaojuPrint.UI
             // text.
             _pay = TemplateStore.ScreenDefaultPayment();
             _rei = TemplateStore.ScreenDefaultReimburse();
-            // A save failure here is only logged. The screen still shows defaults and reports them
-            // as restored even if the files were not written.
+            // A save failure is shown and leaves the status as unsaved; the screen shows the
+            // defaults, and listeners are not told.
             try { TemplateStore.Save(_pay); TemplateStore.Save(_rei); }
-            catch (Exception ex) { Util.Log("template", ex.Message); }
+            catch (Exception ex) { Util.Log("template", ex.Message); Util.Error("恢复默认失败：" + ex.Message); BuildParams(); Touch(); return; }
             BuildParams();
             _status.Text = "已恢复默认参数 " + DateTime.Now.ToString("HH:mm:ss");
             _status.ForeColor = Ui.Ok;
@@ -580,9 +583,10 @@ namespace PiaojuPrint.UI
                     {
                         Util.Warn("该模板是旧版（" + ver + "），旧版页边距已迁移到打印机预设，不能直接导入。\n\n已恢复默认版面；请重新调整后保存。");
                         // A mismatched file is not merged at all. The current form is replaced by
-                        // defaults and saved at once, so the unsaved edits for this form are lost.
-                        if (IsPay) { _pay = TemplateStore.ScreenDefaultPayment(); TemplateStore.Save(_pay); }
-                        else { _rei = TemplateStore.ScreenDefaultReimburse(); TemplateStore.Save(_rei); }
+                        // defaults and saved at once through SaveTemplate, which tells the
+                        // listeners; the unsaved edits for this form are lost.
+                        if (IsPay) { _pay = TemplateStore.ScreenDefaultPayment(); SaveTemplate(); }
+                        else { _rei = TemplateStore.ScreenDefaultReimburse(); SaveTemplate(); }
                         BuildParams();
                         return;
                     }

@@ -529,6 +529,8 @@ namespace PiaojuPrint.UI
             // Fill-docked child it covers the host.
             Label l = new Label { Text = text, Dock = DockStyle.Fill, AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Sub, Font = F9, BackColor = Card, Visible = false };
             host.Controls.Add(l);
+            // On top of the content added before it, which it would otherwise sit under.
+            l.BringToFront();
             return l;
         }
 

@@ -128,6 +128,13 @@ namespace PiaojuPrint.Tests
                 Assert.Equal(90, local.PrintRotation);
                 Click(pv, "→");
                 Assert.Equal(0.5, local.PrintOffsetX);
+                // an arrow on a focused button nudges too: the key passes the button's
+                // pre-processing, where a dialog key would move the focus instead
+                var fit = All(pv).OfType<Button>().First(b => b.Text == "适应窗口");
+                fit.Focus();
+                var key = Message.Create(fit.Handle, 0x100, (IntPtr)Keys.Right, IntPtr.Zero);
+                fit.PreProcessMessage(ref key);
+                Assert.Equal(1.0, local.PrintOffsetX);
                 Click(pv, "归零");
                 Assert.Equal(0, local.PrintOffsetX);
                 local.PrintRotation = 0; local.Save();
@@ -297,6 +304,12 @@ namespace PiaojuPrint.Tests
                 Assert.Contains(Get<List<StatRow>>(r, "_stats"), s => s.Key == "电汇 + 支票");
                 group.SelectedIndex = 4; Click(r, "统计");
                 Assert.Equal("草稿", Get<List<StatRow>>(r, "_stats").Single().Key);
+                // the month rows keep to the chosen kind, as the cards do
+                Get<ComboBox>(r, "_kind").SelectedIndex = 1;
+                group.SelectedIndex = 0; Click(r, "统计");
+                var month = Get<List<StatRow>>(r, "_stats").Single();
+                Assert.Equal(1000, month.Cents);
+                Assert.Equal(1, month.Count);
             });
             string export = Path.Combine(TestHome.Data, "export");
             int n = Files(export, "*.xlsx").Length;
@@ -422,21 +435,40 @@ namespace PiaojuPrint.Tests
         public void SettingsPrinterPresetPaperCheckAndCalibration()
         {
             SettingsView s = null;
-            string printer = Printing.DefaultPrinterName();
+            ComboBox box = null, source = null;
+            string printer = Printing.DefaultPrinterName(), tray = null;
             int jobs = TestHome.LastPrintJob();
-            Run(() =>
+            // a second printer, one with trays, and a preset for it that names its manual feed
+            Sh("lpadmin -p Trays -v cups-pdf:/ -P /usr/share/ppd/cupsfilters/pxlmono.ppd");
+            PrintProfiles.Set("Trays", new PrintProfile { SourceKind = 4, SourceName = "Manual Feed" });
+            try
             {
-                form.Show("settings"); Pump(300); s = Get<SettingsView>(form, "_settings");
-                var box = Get<ComboBox>(s, "_printer");
-                box.SelectedIndex = box.Items.IndexOf(printer);
-            });
-            Answering(() => Click(s, "保存为本机预设"), "Return");
-            Assert.NotNull(PrintProfiles.Get(printer));
-            Answering(() => Click(s, "清除本机预设"), "Return", "Return");
-            Assert.Null(PrintProfiles.Get(printer));
-            Answering(() => Click(s, "检测纸张支持"), "Return");
-            Answering(() => Click(s, "测试打印（校准页）"), "Return");
-            Assert.Single(TestHome.WaitForPdfs(jobs, 1));
+                Run(() =>
+                {
+                    form.Show("settings"); Pump(300); s = Get<SettingsView>(form, "_settings");
+                    box = Get<ComboBox>(s, "_printer"); source = Get<ComboBox>(s, "_source");
+                    box.SelectedIndex = box.Items.IndexOf(printer);
+                });
+                Answering(() => Click(s, "保存为本机预设"), "Return");
+                Assert.NotNull(PrintProfiles.Get(printer));
+                Answering(() => Click(s, "清除本机预设"), "Return", "Return");
+                Assert.Null(PrintProfiles.Get(printer));
+                Answering(() => Click(s, "检测纸张支持"), "Return");
+                Answering(() => Click(s, "测试打印（校准页）"), "Return");
+                Assert.Single(TestHome.WaitForPdfs(jobs, 1));
+                // the preset's tray is chosen with its printer, and a preset saved keeps the tray
+                // chosen, for printing
+                Run(() =>
+                {
+                    box.SelectedIndex = box.Items.IndexOf("Trays");
+                    Assert.Contains("[DMBIN 4]", Convert.ToString(source.SelectedItem));
+                    source.SelectedIndex = source.Items.Count - 1;
+                    tray = Convert.ToString(source.SelectedItem);
+                });
+                Answering(() => Click(s, "保存为本机预设"), "Return");
+                Assert.Contains("[DMBIN " + PrintProfiles.MakeOptions(cfg, "Trays", 1).PaperSourceKind + "]", tray);
+            }
+            finally { PrintProfiles.Remove("Trays"); Sh("lpadmin -x Trays"); }
         }
     }
 }
