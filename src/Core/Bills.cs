@@ -206,7 +206,6 @@ namespace PiaojuPrint.Core
                     foreach (var f in col.Families)
                     {
                         Installed.Add(f.Name);
-                        try { Installed.Add(f.Name.ToString()); } catch { }
                     }
                 }
             }
@@ -311,9 +310,9 @@ namespace PiaojuPrint.Core
             string key = hash + "|" + fam + "|" + spec.SizePt.ToString("0.##") + "|" + spec.Bold + "|" + spec.Italic;
             Font f;
             if (_fonts.TryGetValue(key, out f)) return f;
-            // S * 25.4 is the pixels per inch. At 300 dpi a 10 pt font is 10 / 72 * 300, about
-            // 41.7 px.
-            float size = (float)Units.PtToPx(spec.SizePt, S * 25.4);
+            // S * MmPerInch is the pixels per inch. At 300 dpi a 10 pt font is 10 / 72 * 300,
+            // about 41.7 px.
+            float size = (float)Units.PtToPx(spec.SizePt, S * Units.MmPerInch);
             // Clamped so a tiny or zero point size still creates a valid font.
             if (size < 1f) size = 1f;
             var st = FontStyle.Regular;
@@ -346,12 +345,12 @@ namespace PiaojuPrint.Core
         public void Line(double x1, double y1, double x2, double y2, double width = 0.25)
         {
             // Pen width is at least 1 px, so hairlines do not vanish at low resolution.
-            using (var p = new Pen(Ink, (float)Math.Max(1, Px(width))))
+            using (var p = new Pen(Ink, Math.Max(1, Px(width))))
                 G.DrawLine(p, Px(x1), Px(y1), Px(x2), Px(y2));
         }
         public void DashLine(double x1, double y1, double x2, double y2, double width = 0.2, float[] dash = null)
         {
-            using (var p = new Pen(Ink, (float)Math.Max(1, Px(width))))
+            using (var p = new Pen(Ink, Math.Max(1, Px(width))))
             {
                 p.DashPattern = dash ?? new[] { 4f, 2f, 1f, 2f };
                 G.DrawLine(p, Px(x1), Px(y1), Px(x2), Px(y2));
@@ -359,7 +358,7 @@ namespace PiaojuPrint.Core
         }
         public void Rect(double x, double y, double w, double h, double lineWidth = 0.25)
         {
-            using (var p = new Pen(Ink, (float)Math.Max(1, Px(lineWidth))))
+            using (var p = new Pen(Ink, Math.Max(1, Px(lineWidth))))
                 G.DrawRectangle(p, Px(x), Px(y), Px(w), Px(h));
         }
         public void FillRect(double x, double y, double w, double h, Color c)
@@ -368,7 +367,7 @@ namespace PiaojuPrint.Core
         }
         public void HatchRect(double x, double y, double w, double h, Color c, double gapMm = 0.45, double lineW = 0.1)
         {
-            using (var p = new Pen(c, (float)Math.Max(1, Px(lineW))))
+            using (var p = new Pen(c, Math.Max(1, Px(lineW))))
             {
                 // The rows are inset 0.3 mm from each side and run from y up to and including y +
                 // h when the step lands on it.
@@ -505,7 +504,7 @@ namespace PiaojuPrint.Core
         public void CheckBox(double x, double y, double size = 3, bool filled = false)
         {
             float left = Px(x), top = Px(y), s = Px(size);
-            using (var p = new Pen(Ink, (float)Math.Max(1, Px(0.25))))
+            using (var p = new Pen(Ink, Math.Max(1, Px(0.25))))
                 G.DrawRectangle(p, left, top, s, s);
             if (filled)
             {

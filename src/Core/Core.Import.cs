@@ -85,7 +85,7 @@ namespace PiaojuPrint.Core
 
         /// <summary>
         /// The result maps an alias group's position in the params list to a header column index.
-        /// Callers read columns by that position (Gl(m, 5) is the sixth group), so reordering the
+        /// Callers read columns by that position (Column(m, 5) is the sixth group), so reordering the
         /// arguments changes every lookup. A group with no match has no key.
         /// </summary>
         static Dictionary<int, int> MapColumns(object[] header, params string[][] aliases)
@@ -111,7 +111,7 @@ namespace PiaojuPrint.Core
             }
             return map;
         }
-        static int? Gl(Dictionary<int, int> m, int key) { int v; return m.TryGetValue(key, out v) ? (int?)v : null; }
+        static int? Column(Dictionary<int, int> m, int key) { int v; return m.TryGetValue(key, out v) ? (int?)v : null; }
 
         static bool IsBlank(object[] row)
         {
@@ -198,21 +198,20 @@ namespace PiaojuPrint.Core
                 var ir = new ImportRow { RowNo = i + 1, Key = "row" + i };
                 var dd = ir.Doc;
                 dd.Kind = "payment";
-                dd.DocDate = GetDate(row, Gl(m, 0), DateTime.Today, ir.Errors, "日期");
-                dd.FormNo = GetStr(row, Gl(m, 1));
-                dd.Payee = GetStr(row, Gl(m, 2));
-                dd.Account = GetStr(row, Gl(m, 3));
-                dd.Bank = GetStr(row, Gl(m, 4));
-                var amt = GetMoney(row, Gl(m, 5), ir.Errors, "金额");
-                dd.AmountCents = amt;
-                dd.Method = GetStr(row, Gl(m, 6));
+                dd.DocDate = GetDate(row, Column(m, 0), DateTime.Today, ir.Errors, "日期");
+                dd.FormNo = GetStr(row, Column(m, 1));
+                dd.Payee = GetStr(row, Column(m, 2));
+                dd.Account = GetStr(row, Column(m, 3));
+                dd.Bank = GetStr(row, Column(m, 4));
+                dd.AmountCents = GetMoney(row, Column(m, 5), ir.Errors, "金额");
+                dd.Method = GetStr(row, Column(m, 6));
                 if (String.IsNullOrWhiteSpace(dd.Method)) dd.Method = cfg.PayeeMethod;
-                dd.Reason = GetStr(row, Gl(m, 7));
+                dd.Reason = GetStr(row, Column(m, 7));
                 // Attachment count reuses the money parser, so a cell value of 3 gives 300 cents.
                 // That is cast and divided to 3, with fractions truncated. Its errors go to a
                 // throwaway list, so bad input just becomes 0.
-                dd.AttachCount = (int)GetMoney(row, Gl(m, 8), new List<string>(), "附件") / 100;
-                var made = GetStr(row, Gl(m, 9));
+                dd.AttachCount = (int)GetMoney(row, Column(m, 8), new List<string>(), "附件") / 100;
+                var made = GetStr(row, Column(m, 9));
                 dd.MadeBy = string.IsNullOrWhiteSpace(made) ? cfg.PayeeMadeBy : made;
                 dd.Status = "draft";
                 ValidatePayment(ir);
@@ -261,9 +260,9 @@ namespace PiaojuPrint.Core
                 var row = rows[i];
                 if (row == null || row.Length == 0) continue;
                 if (IsBlank(row)) continue;
-                var key = GetStr(row, Gl(mp, 0));
-                var item = GetStr(row, Gl(mp, 3));
-                var amt = GetMoney(row, Gl(mp, 4), new List<string>(), "金额");
+                var key = GetStr(row, Column(mp, 0));
+                var item = GetStr(row, Column(mp, 3));
+                var amt = GetMoney(row, Column(mp, 4), new List<string>(), "金额");
                 // 空行跳过
                 if (String.IsNullOrEmpty(key) && String.IsNullOrEmpty(item) && amt == 0) continue;
                 // A row without a key gets a key from its row index, so each such row becomes its
@@ -277,16 +276,16 @@ namespace PiaojuPrint.Core
                     dd.Kind = "reimburse";
                     // Date, department, applicant, remark, pages, loan and refund come only from
                     // the first row of a group. The same columns in later rows are ignored.
-                    dd.DocDate = GetDate(row, Gl(mp, 1), DateTime.Today, ir.Errors, "日期");
-                    dd.Dept = GetStr(row, Gl(mp, 2));
+                    dd.DocDate = GetDate(row, Column(mp, 1), DateTime.Today, ir.Errors, "日期");
+                    dd.Dept = GetStr(row, Column(mp, 2));
                     if (String.IsNullOrWhiteSpace(dd.Dept)) dd.Dept = cfg.ReimburseDept;
-                    dd.Applicant = GetStr(row, Gl(mp, 6)); if (String.IsNullOrWhiteSpace(dd.Applicant)) dd.Applicant = cfg.ReimburseApplicant;
-                    dd.Remark = GetStr(row, Gl(mp, 5));
-                    var pg = (int)(GetMoney(row, Gl(mp, 7), new List<string>(), "页数") / 100);
+                    dd.Applicant = GetStr(row, Column(mp, 6)); if (String.IsNullOrWhiteSpace(dd.Applicant)) dd.Applicant = cfg.ReimburseApplicant;
+                    dd.Remark = GetStr(row, Column(mp, 5));
+                    var pg = (int)(GetMoney(row, Column(mp, 7), new List<string>(), "页数") / 100);
                     // Pages defaults to 1 when blank, zero or unparsable.
                     dd.Pages = pg > 0 ? pg : 1;
-                    dd.LoanCents = GetMoney(row, Gl(mp, 8), new List<string>(), "原借款");
-                    dd.RefundCents = GetMoney(row, Gl(mp, 9), new List<string>(), "应退余款");
+                    dd.LoanCents = GetMoney(row, Column(mp, 8), new List<string>(), "原借款");
+                    dd.RefundCents = GetMoney(row, Column(mp, 9), new List<string>(), "应退余款");
                     dd.MadeBy = cfg.ReimburseMadeBy;
                     dd.Status = "draft";
                     groups[key] = ir; order.Add(key);

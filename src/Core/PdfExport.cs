@@ -62,22 +62,22 @@ namespace PiaojuPrint.Core
 
                 for (int i = 0; i < docs.Count; i++)
                 {
-                    int imgObj = 3 + i * 3;
-                    int pageObj = imgObj + 1;
-                    int contObj = imgObj + 2;
+                    int pageObj = 3 + i * 3;
+                    int imgObj = pageObj + 1;
+                    int contObj = pageObj + 2;
 
                     // 渲染 -> RGB -> Flate -> XObject
-                    string resource;
+                    string content;
                     byte[] imgFlate;
                     // The bitmap is disposed as soon as its compressed bytes have been written, so
                     // only one page image is held in memory at a time.
                     using (Bitmap bmp = PageRender.Render(docs[i].Kind, layoutOf(docs[i]), docs[i], dpi))
                     {
                         imgFlate = CompressImage(bmp);
-                        // The image XObject takes object number imgObj + 1, and its offset must be
+                        // The image XObject takes object number pageObj + 1, and its offset must be
                         // read before its header is written.
-                        offsets[pageObj] = fs.Position;
-                        WriteObjHeader(w, pageObj);
+                        offsets[imgObj] = fs.Position;
+                        WriteObjHeader(w, imgObj);
                         w.Write(ascii.GetBytes(String.Format(CultureInfo.InvariantCulture,
                             "<< /Type /XObject /Subtype /Image /Width {0} /Height {1} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode /Length {2} >>\nstream\n",
                             bmp.Width, bmp.Height, imgFlate.Length)));
@@ -86,24 +86,24 @@ namespace PiaojuPrint.Core
                     }
 
                     // 页面（横 240mm × 高 140mm）按纸面 mm 画一整张位图
-                    resource = String.Format(CultureInfo.InvariantCulture,
+                    content = String.Format(CultureInfo.InvariantCulture,
                         "q {0:0.####} 0 0 {1:0.####} 0 0 cm /Im0 Do Q", wPt, hPt);
-                    // This stream is not compressed, so it carries no /Filter despite the name.
-                    byte[] contFlate = ascii.GetBytes(resource);
+                    // This stream is not compressed, so it carries no /Filter.
+                    byte[] contBytes = ascii.GetBytes(content);
                     offsets[contObj] = fs.Position;
                     WriteObjHeader(w, contObj);
-                    w.Write(ascii.GetBytes("<< /Length " + contFlate.Length + " >>\nstream\n"));
-                    w.Write(contFlate);
+                    w.Write(ascii.GetBytes("<< /Length " + contBytes.Length + " >>\nstream\n"));
+                    w.Write(contBytes);
                     w.Write(ascii.GetBytes("\nendstream\nendobj\n"));
 
                     // The object numbers are 3P+3 for this Page, 3P+4 for the image and 3P+5 for
                     // the content stream, matching the Kids list and the /Im0 and /Contents
                     // references. Offsets may be recorded in any order, because the xref is filled
                     // by number afterwards.
-                    offsets[imgObj] = fs.Position;
-                    WriteObj(w, imgObj, String.Format(CultureInfo.InvariantCulture,
+                    offsets[pageObj] = fs.Position;
+                    WriteObj(w, pageObj, String.Format(CultureInfo.InvariantCulture,
                         "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {0:0.####} {1:0.####}] /Resources << /XObject << /Im0 {2} 0 R >> /ProcSet [/PDF /ImageC] >> /Contents {3} 0 R >>",
-                        wPt, hPt, pageObj, contObj));
+                        wPt, hPt, imgObj, contObj));
                 }
 
                 // xref
@@ -123,7 +123,7 @@ namespace PiaojuPrint.Core
                 }
 
                 // trailer
-                w.Write(ascii.GetBytes("trailer\n<< /Size " + (totalObjs + 1) + " /Root 1 0 R /Producer (PiaoXiaoYin 2.11.4) >>\nstartxref\n" + xrefStart + "\n%%EOF\n"));
+                w.Write(ascii.GetBytes("trailer\n<< /Size " + (totalObjs + 1) + " /Root 1 0 R /Producer (PiaoXiaoYin " + Program.AppVersion + ") >>\nstartxref\n" + xrefStart + "\n%%EOF\n"));
             }
 
             // An empty list or a null list fails before the file is created; a failure partway

@@ -118,9 +118,9 @@ namespace PiaojuPrint.Core
         {
             get
             {
-                double inset = this.SafeInsetMm;
+                double inset = SafeInsetMm;
                 return new RectangleF(
-                    (float)(inset + this.LayoutOffsetXMm), (float)(inset + this.LayoutOffsetYMm),
+                    (float)(inset + LayoutOffsetXMm), (float)(inset + LayoutOffsetYMm),
                     (float)Math.Max(1, LayoutWMm - 2 * inset), (float)Math.Max(1, LayoutHMm - 2 * inset));
             }
         }
@@ -353,7 +353,7 @@ namespace PiaojuPrint.Core
         {
             // The guard is no wider than the ink inset, and at most 8.8 mm, so the offset limits
             // allow the layout edge to reach just past the printable area.
-            double m = Math.Min(Math.Min(PrintGeometry.OffsetInkInsetMm, p.SafeInsetMm), Math.Min(p.LayoutWMm, p.LayoutHMm) / 2.0 - 1);
+            double m = Math.Min(Math.Min(OffsetInkInsetMm, p.SafeInsetMm), Math.Min(p.LayoutWMm, p.LayoutHMm) / 2.0 - 1);
             if (m < 0) m = 0;
             return new RectangleF((float)(m + p.LayoutOffsetXMm), (float)(m + p.LayoutOffsetYMm),
                 (float)Math.Max(1, p.LayoutWMm - 2 * m), (float)Math.Max(1, p.LayoutHMm - 2 * m));
@@ -437,32 +437,32 @@ namespace PiaojuPrint.Core
         /// 排版层毫米 -> 纸面的变换（unit = 每毫米的输出单位）：
         /// 以排版中心为原点，缩放、旋转后平移到落位中心。
         /// </summary>
-        private static System.Drawing.Drawing2D.Matrix CreateLayoutTransform(PrintGeometryPlan p, double unit)
+        private static Matrix CreateLayoutTransform(PrintGeometryPlan p, double unit)
         {
             // Each Prepend step applies before the ones already added. A point is therefore first
             // moved so the layout centre is at zero, then scaled, then rotated, then moved to the
             // centre of the placed box. Rotation about the centre keeps the footprint as
             // PlacedW×PlacedH times Scale.
-            var m = new System.Drawing.Drawing2D.Matrix();
+            var m = new Matrix();
             // 平移到落位框中心
             m.Translate((float)((p.OriginXMm + p.PlacedWMm * p.Scale / 2.0) * unit),
                         (float)((p.OriginYMm + p.PlacedHMm * p.Scale / 2.0) * unit),
-                        System.Drawing.Drawing2D.MatrixOrder.Prepend);
+                        MatrixOrder.Prepend);
             if (p.Rotation != 0)
-                m.Rotate((float)p.Rotation, System.Drawing.Drawing2D.MatrixOrder.Prepend);      // 顺时针 p.Rotation 度
+                m.Rotate((float)p.Rotation, MatrixOrder.Prepend);      // 顺时针 p.Rotation 度
             if (Math.Abs(p.Scale - 1.0) > 1e-6)
-                m.Scale((float)p.Scale, (float)p.Scale, System.Drawing.Drawing2D.MatrixOrder.Prepend);  // 等比缩放
+                m.Scale((float)p.Scale, (float)p.Scale, MatrixOrder.Prepend);  // 等比缩放
             m.Translate((float)(-p.LayoutWMm / 2.0 * unit), (float)(-p.LayoutHMm / 2.0 * unit),   // 排版层原点移到中心
-                        System.Drawing.Drawing2D.MatrixOrder.Prepend);
+                        MatrixOrder.Prepend);
             return m;
         }
 
         /// <summary>
         /// 排版层点 -> 纸面毫米。
         /// </summary>
-        private static System.Drawing.PointF MapLayoutPoint(PrintGeometryPlan p, double layoutX, double layoutY)
+        private static PointF MapLayoutPoint(PrintGeometryPlan p, double layoutX, double layoutY)
         {
-            var pts = new System.Drawing.PointF[] { new System.Drawing.PointF((float)layoutX, (float)layoutY) };
+            var pts = new PointF[] { new PointF((float)layoutX, (float)layoutY) };
             // A unit of 1.0 keeps the result in paper millimetres.
             using (var m = CreateLayoutTransform(p, 1.0)) m.TransformPoints(pts);
             return pts[0];
@@ -473,7 +473,7 @@ namespace PiaojuPrint.Core
         /// </summary>
         public static RectangleF MapLayoutRect(PrintGeometryPlan p, RectangleF r)
         {
-            var pts = new System.Drawing.PointF[] {
+            var pts = new PointF[] {
                 new PointF(r.Left, r.Top), new PointF(r.Right, r.Top),
                 new PointF(r.Right, r.Bottom), new PointF(r.Left, r.Bottom) };
             using (var m = CreateLayoutTransform(p, 1.0))
@@ -492,20 +492,20 @@ namespace PiaojuPrint.Core
         /// <summary>
         /// 把排版层 -> 纸面的变换按 dpi 前乘到 Graphics 上。
         /// </summary>
-        public static void ApplyTransform(System.Drawing.Graphics g, PrintGeometryPlan plan, double dpi)
+        public static void ApplyTransform(Graphics g, PrintGeometryPlan plan, double dpi)
         {
             if (g == null || plan == null) return;
             // Prepend means the layout transform applies before any transform the Graphics already
             // has, such as a page origin offset.
             double unit = Units.MmToPx(1.0, dpi);
             using (var m = CreateLayoutTransform(plan, unit))
-                g.MultiplyTransform(m, System.Drawing.Drawing2D.MatrixOrder.Prepend);
+                g.MultiplyTransform(m, MatrixOrder.Prepend);
         }
 
         /// <summary>
         /// 预览辅助线：纸面、可打印区、内容框、墨迹安全框及说明文字。
         /// </summary>
-        public static void DrawGuides(System.Drawing.Graphics g, PrintGeometryPlan plan, double dpi, string extraText = "")
+        public static void DrawGuides(Graphics g, PrintGeometryPlan plan, double dpi, string extraText = "")
         {
             if (g == null || plan == null) return;
             double unit = Units.MmToPx(1.0, dpi);
@@ -514,17 +514,17 @@ namespace PiaojuPrint.Core
             {
                 // The guides are drawn in device pixels at this dpi and ignore any layout
                 // transform. Save and Restore undo the unit change.
-                g.PageUnit = System.Drawing.GraphicsUnit.Pixel;
+                g.PageUnit = GraphicsUnit.Pixel;
 
                 // 纸面
-                using (var pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(120, 120, 120), 1f))
+                using (var pen = new Pen(Color.FromArgb(120, 120, 120), 1f))
                     g.DrawRectangle(pen, 0, 0, (float)(plan.PaperWMm * unit - 1), (float)(plan.PaperHMm * unit - 1));
                 // 可打印区
                 if (plan.PrintableKnown)
                 {
-                    using (var pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(140, 140, 140), 1.2f))
+                    using (var pen = new Pen(Color.FromArgb(140, 140, 140), 1.2f))
                     {
-                        pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
+                        pen.DashStyle = DashStyle.Dash;
                         pen.DashPattern = new float[] { 4, 3 };
                         g.DrawRectangle(pen,
                             (float)(plan.PrintableMm.X * unit), (float)(plan.PrintableMm.Y * unit),
@@ -532,23 +532,23 @@ namespace PiaojuPrint.Core
                     }
                 }
                 // 内容框
-                using (var pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(0, 112, 192), 1.6f))
+                using (var pen = new Pen(Color.FromArgb(0, 112, 192), 1.6f))
                     g.DrawRectangle(pen,
                         (float)(plan.ContentBoxMm.X * unit), (float)(plan.ContentBoxMm.Y * unit),
                         (float)(plan.ContentBoxMm.Width * unit), (float)(plan.ContentBoxMm.Height * unit));
                 // 墨迹安全框（超出可打印区时再叠红框）
                 {
                     var ink = plan.InkRectMm;
-                    using (var pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(46, 160, 67), 1.1f))
+                    using (var pen = new Pen(Color.FromArgb(46, 160, 67), 1.1f))
                     {
-                        pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
+                        pen.DashStyle = DashStyle.Dot;
                         g.DrawRectangle(pen,
                             (float)(ink.X * unit), (float)(ink.Y * unit),
                             (float)(ink.Width * unit), (float)(ink.Height * unit));
                     }
                     if (plan.OverflowsPrintable)
                     {
-                        using (var pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(210, 30, 30), 2.2f))
+                        using (var pen = new Pen(Color.FromArgb(210, 30, 30), 2.2f))
                             g.DrawRectangle(pen,
                                 (float)(ink.X * unit), (float)(ink.Y * unit),
                                 (float)(ink.Width * unit), (float)(ink.Height * unit));
@@ -566,9 +566,9 @@ namespace PiaojuPrint.Core
                 // On paper narrower than 180 mm a smaller font is used. Sizes are in millimetres
                 // converted to pixels.
                 float fontMm = plan.PaperWMm < 180 ? 2.1f : 2.7f;
-                using (var font = new System.Drawing.Font("Microsoft YaHei", (float)(fontMm * unit), System.Drawing.GraphicsUnit.Pixel))
-                using (var fg = new System.Drawing.SolidBrush(plan.OverflowsPrintable
-                    ? System.Drawing.Color.FromArgb(190, 20, 20) : System.Drawing.Color.FromArgb(0, 70, 140)))
+                using (var font = new Font("Microsoft YaHei", (float)(fontMm * unit), GraphicsUnit.Pixel))
+                using (var fg = new SolidBrush(plan.OverflowsPrintable
+                    ? Color.FromArgb(190, 20, 20) : Color.FromArgb(0, 70, 140)))
                 {
                     float maxW = (float)(plan.PaperWMm * unit - 4 * unit);
                     var sz = g.MeasureString(info, font, (int)Math.Max(1, maxW));
@@ -577,9 +577,9 @@ namespace PiaojuPrint.Core
                     // and 1.5 mm from the bottom.
                     float y = (float)(plan.PaperHMm * unit - sz.Height - 1.5 * unit);
                     // 衬底提高可读性
-                    using (var bg = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(238, 255, 255, 255)))
+                    using (var bg = new SolidBrush(Color.FromArgb(238, 255, 255, 255)))
                         g.FillRectangle(bg, x - 1, y - 1, Math.Min(sz.Width + 2, maxW), sz.Height + 2);
-                    g.DrawString(info, font, fg, new System.Drawing.RectangleF(x, y, maxW, sz.Height + 2));
+                    g.DrawString(info, font, fg, new RectangleF(x, y, maxW, sz.Height + 2));
                 }
             }
             finally { g.Restore(gs); }

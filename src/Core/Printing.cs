@@ -486,7 +486,7 @@ namespace PiaojuPrint.Core
                 r.Ok = System.IO.File.Exists(path);
                 r.Pages = docs.Count;
                 r.Mode = "240×140mm（设计版式）";
-                r.Message = r.Ok ? "已导出 PDF（页面 " + 240 + "×" + 140 + "mm，设计版式 1:1）：" + path : "PDF 导出失败。";
+                r.Message = r.Ok ? "已导出 PDF（页面 " + PdfExport.PageWMm + "×" + PdfExport.PageHMm + "mm，设计版式 1:1）：" + path : "PDF 导出失败。";
                 return r;
             }
             catch (Exception ex)
