@@ -63,7 +63,7 @@ namespace PiaojuPrint.UI
             });
             head.Controls.Add(new Label
             {
-                Text = "版本 v2.11.4　·　付款申请单 / 费用报销单，240×140mm",
+                Text = "版本 v" + Program.AppVersion + "　·　付款申请单 / 费用报销单，240×140mm",
                 Left = Ui.S(TextX), Top = Ui.S(44), AutoSize = true,
                 Font = Ui.F8, ForeColor = Color.FromArgb(190, 200, 218), BackColor = Color.Transparent,
             });
@@ -342,12 +342,12 @@ namespace PiaojuPrint.UI
         // 底部按钮：打开官网 / 复制邮箱 / 关闭。返回「关闭」按钮。
         Button BuildFooter()
         {
-            Button btnWeb = Ui.GlyphButton(Ui.Secondary("打开官网", (s, e) => Open("https://vendor.example/index.html"), 100), Icons.Kind.Globe, SectionGap);
+            Button btnWeb = Ui.GlyphButton(Ui.Secondary("打开官网", (s, e) => Open("https://vendor.example/index.html"), 100), Icons.Kind.Globe, 14);
             Button btnCopy = Ui.GlyphButton(Ui.Secondary("复制邮箱", (s, e) =>
             {
                 try { Clipboard.SetText("contact@vendor.example"); Util.Info("已复制：contact@vendor.example"); } catch { }
-            }, 100), Icons.Kind.Copy, SectionGap);
-            Button btnClose = Ui.GlyphButton(Ui.Primary("关闭 (Esc)", (s, e) => Close(), 100), Icons.Kind.Close, SectionGap);
+            }, 100), Icons.Kind.Copy, 14);
+            Button btnClose = Ui.GlyphButton(Ui.Primary("关闭 (Esc)", (s, e) => Close(), 100), Icons.Kind.Close, 14);
 
             // Buttons are laid out left to right with an 8-unit gap, using each button's actual
             // width after Ui.GlyphButton.

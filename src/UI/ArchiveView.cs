@@ -91,7 +91,7 @@ namespace PiaojuPrint.UI
             bar.Add(Ui.Group("类型", _kind));
             _from = Ui.Date(DateTime.Today.AddMonths(-3), 126);
             bar.Add(Ui.Group("日期", _from));
-            Label tilde = new Label { Text = "至", AutoSize = true, ForeColor = Ui.Sub, Margin = Ui.SP(0, 9, 8, 0) };
+            Label tilde = new Label { Text = "至", AutoSize = true, ForeColor = Ui.Sub };
             tilde.Margin = new Padding(Ui.S(-2), Ui.S(9), Ui.S(8), 0);
             bar.Add(tilde);
             _to = Ui.Date(DateTime.Today, 126);
@@ -119,14 +119,14 @@ namespace PiaojuPrint.UI
             WrapBar bar = new WrapBar();
             Button open = Ui.Secondary("查看/修改", delegate { OpenSelected(); }, 96);
             Button del = Ui.Danger("删除", delegate { DeleteSelected(); }, 66);
-            Button Stat = Ui.Secondary("改状态", delegate { ChangeStatus(); }, 78);
+            Button stat = Ui.Secondary("改状态", delegate { ChangeStatus(); }, 78);
             Button printb = Ui.Primary("批量打印", delegate { BatchPrint(); }, 96);
             Button pv = Ui.Secondary("打印预览", delegate { PreviewPrint(); }, 88);
             Button exp = Ui.Secondary("导出 Excel", delegate { ExportExcel(); }, 96);
             Button blank = Ui.Secondary("空白单据打印", delegate { PrintBlank(); }, 108);
             Button pdf = Ui.Secondary("导出 PDF", delegate { ExportPdf(); }, 88);
             Button fill = Ui.Secondary("填充测试数据", delegate { FillTestData(); }, 108);
-            foreach (Control c in new Control[] { open, del, Stat, printb, pv, exp, blank, pdf, fill })
+            foreach (Control c in new Control[] { open, del, stat, printb, pv, exp, blank, pdf, fill })
             {
                 c.Margin = new Padding(0, 0, Ui.S(8), Ui.S(6));
                 bar.Add(c);
@@ -157,7 +157,6 @@ namespace PiaojuPrint.UI
             _grid.Columns.Add(Col("prints", "打印", 52, 4, DataGridViewContentAlignment.MiddleCenter));
             _grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) OpenSelected(); };
             _grid.SelectionChanged += delegate { ShowSelectedPreview(); };
-            _grid.CellFormatting += delegate { };
             card.Controls.Add(_grid);
             _empty = Ui.EmptyOverlay(card, "当前条件下没有单据。\r\n可放宽日期范围，或点“填充测试数据”体验示例。");
             host.Controls.Add(card);
@@ -330,7 +329,7 @@ namespace PiaojuPrint.UI
                 foreach (DataGridViewRow r in _grid.SelectedRows)
                 {
                     DocData d = r.Tag as DocData;
-                    if (d != null) ids.Add((long)d.Id);
+                    if (d != null) ids.Add(d.Id);
                 }
 
                 // With nothing selected, the change applies to every row currently listed. The
@@ -341,7 +340,7 @@ namespace PiaojuPrint.UI
                     foreach (DataGridViewRow r in _grid.Rows)
                     {
                         DocData d = r.Tag as DocData;
-                        if (d != null) ids.Add((long)d.Id);
+                        if (d != null) ids.Add(d.Id);
                     }
                 }
 

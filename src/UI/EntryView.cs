@@ -7,7 +7,7 @@ using PiaojuPrint.Core;
 
 namespace PiaojuPrint.UI
 {
-    /// <summary>填写录入视图 V6：左右布局（左窗体 + 右实时预览）</summary>
+    /// <summary>填写录入视图：上下布局（上表单 + 下实时预览）</summary>
     public class EntryView : UserControl
     {
         readonly AppConfig _cfg;
@@ -267,7 +267,7 @@ namespace PiaojuPrint.UI
             hBar.Controls.Add(_previewInfo, 2, 0);
             header.Controls.Add(hBar);
 
-            // ⑥ 独立“全屏预览”按钮
+            // 独立“全屏预览”按钮
             Button bFull = Ui.Secondary("全屏预览", (s, e) => ShowPreview(), 88);
             bFull.Height = Ui.S(28);
             bFull.Anchor = AnchorStyles.Right;
@@ -400,10 +400,7 @@ namespace PiaojuPrint.UI
             _pAmount.TextChanged += (s, e) => { MarkPayDirty(); UpdateAmountWords(); };
             _pAmount.Leave += (s, e) => NormalizeAmountBox(_pAmount);
             foreach (FieldBox b in new[] { _pFormNo, _pAccount, _pBank, _pReason, _pMadeBy })
-            {
-                FieldBox fb = b;
-                fb.TextChanged += (s, e) => MarkPayDirty();
-            }
+                b.TextChanged += (s, e) => MarkPayDirty();
             _pDate.ValueChanged += (s, e) => MarkPayDirty();
             _pAttach.ValueChanged += (s, e) => MarkPayDirty();
             _pStatus.SelectedIndexChanged += (s, e) => MarkPayDirty();
@@ -573,7 +570,7 @@ namespace PiaojuPrint.UI
             }
 
             // 表头行：用一个独立的 TableLayoutPanel 对齐到同一列宽（用途|金额|右侧余量），
-            // 这样“费用项目/金额（元）”能与下方五行的两列宽度严格一致（修复 8.2）。
+            // 这样“费用项目/金额（元）”能与下方五行的两列宽度严格一致。
             TableLayoutPanel itblWrap = new TableLayoutPanel
             {
                 ColumnCount = 1, RowCount = 2, AutoSize = true,
@@ -633,10 +630,7 @@ namespace PiaojuPrint.UI
             _rDept.Enter += (s, e) => FillDeptList();
             _rDept.TextChanged += (s, e) => MarkReiDirty();
             foreach (FieldBox b in new[] { _rApplicant!, _rRemark!, _rLoan!, _rRefund! })
-            {
-                FieldBox fb = b;
-                fb.TextChanged += (s, e) => { MarkReiDirty(); if (fb == _rLoan || fb == _rRefund) UpdateReiTotal(); };
-            }
+                b.TextChanged += (s, e) => { MarkReiDirty(); if (b == _rLoan || b == _rRefund) UpdateReiTotal(); };
             _rDate.ValueChanged += (s, e) => MarkReiDirty();
             _rPages.ValueChanged += (s, e) => MarkReiDirty();
             _rStatus.SelectedIndexChanged += (s, e) => MarkReiDirty();
@@ -1060,9 +1054,9 @@ namespace PiaojuPrint.UI
                     _db.LogPrint(d.Id, _cfg.DefaultPrinter, _cfg.Copies, false);
                     string printer = string.IsNullOrWhiteSpace(_cfg.DefaultPrinter)
                         ? Printing.DefaultPrinterName() : _cfg.DefaultPrinter;
-                    Core.PrintOptions opts = PrintProfiles.MakeOptions(_cfg, printer, _cfg.Copies);
-                    Core.PrintResult res = Printing.Print(new List<DocData> { d },
-                        doc => doc.Kind == "reimburse" ? (object)_reiLayout : (object)_payLayout, opts);
+                    PrintOptions opts = PrintProfiles.MakeOptions(_cfg, printer, _cfg.Copies);
+                    PrintResult res = Printing.Print(new List<DocData> { d },
+                        doc => doc.Kind == "reimburse" ? (object)_reiLayout : _payLayout, opts);
                     if (!res.Ok) { Util.Warn(res.Message); return; }
                     string msg = res.Message;
                     if (res.UsedA4Fallback)
@@ -1079,7 +1073,7 @@ namespace PiaojuPrint.UI
             DocData d = Collect(_tabs.SelectedIndex == 0 ? "payment" : "reimburse");
             List<DocData> docs = new List<DocData> { d };
             using (PreviewForm pf = new PreviewForm(docs,
-                doc => doc.Kind == "reimburse" ? (object)_reiLayout : (object)_payLayout, _cfg, "打印预览"))
+                doc => doc.Kind == "reimburse" ? (object)_reiLayout : _payLayout, _cfg, "打印预览"))
                 pf.ShowDialog(FindForm());
         }
 

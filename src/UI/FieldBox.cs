@@ -149,7 +149,7 @@ namespace PiaojuPrint.UI {
                     g.DrawRectangle(pen, half, half, r.Width - bw, r.Height - bw);
                 }
                 if (f) {
-                    using (var glow = new Pen(Color.FromArgb(70, 41, 98, 214), bw)) {
+                    using (var glow = new Pen(Color.FromArgb(70, Ui.Accent), bw)) {
                         // The focus glow is a translucent second outline drawn just inside the
                         // border, offset by one and a half pen widths.
                         int inset = bw + bw / 2;

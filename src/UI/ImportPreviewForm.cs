@@ -50,7 +50,7 @@ namespace PiaojuPrint.UI
                 try { using (Pen p = new Pen(Ui.Line)) e.Graphics.DrawLine(p, 0, head.Height - 1, head.Width, head.Height - 1); }
                 catch { }
             };
-            head.Controls.Add(new Label { Text = "导入预览", Font = Ui.F11B, ForeColor = Ui.Ink, AutoSize = true, Left = Ui.S(18), Top = Ui.S(10), BackColor = Color.Transparent });
+            head.Controls.Add(new Label { Text = "导入预览", Font = Ui.F12B, ForeColor = Ui.Ink, AutoSize = true, Left = Ui.S(18), Top = Ui.S(10), BackColor = Color.Transparent });
             _summary = new Label
             {
                 AutoSize = true,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using PiaojuPrint.Core;
 
@@ -59,7 +60,7 @@ namespace PiaojuPrint.UI
                 }
             }
 
-            Text = Util.AppTitle + "  v2.11.4　" + Util.AppSubTitle;
+            Text = Util.AppTitle + "  v" + Program.AppVersion + "　" + Util.AppSubTitle;
             Font = Ui.F9; AutoScaleMode = AutoScaleMode.None; BackColor = Ui.Bg;
             DoubleBuffered = true;          // 开启双缓冲，减少工具栏/表格重绘闪烁
             StartPosition = FormStartPosition.CenterScreen;
@@ -292,7 +293,7 @@ namespace PiaojuPrint.UI
 
         private void UpdateFoot()
         {
-            _footInfo.Text = "v2.11.4　·　本机数据";
+            _footInfo.Text = "v" + Program.AppVersion + "　·　本机数据";
             foreach (var n in _navs) n.Active = (n.Key == _current);
         }
 
@@ -390,7 +391,7 @@ namespace PiaojuPrint.UI
         {
             int idx = Array.IndexOf(PageKeys, _current);
             string page = idx >= 0 ? PageNames[idx] : "";
-            Text = Util.AppTitle + "  v2.11.4" + (page.Length > 0 ? "　—　" + page : "");
+            Text = Util.AppTitle + "  v" + Program.AppVersion + (page.Length > 0 ? "　—　" + page : "");
             if (_statusLeft != null && idx >= 0) _statusLeft.Text = page + "　·　" + PageHints[idx];
         }
 
@@ -549,8 +550,7 @@ namespace PiaojuPrint.UI
                     {
                         if (Directory.Exists(Util.BackupDir))
                         {
-                            string lastBk = System.Linq.Enumerable.FirstOrDefault(
-                                System.Linq.Enumerable.OrderByDescending(Directory.GetFiles(Util.BackupDir, "piaoju-*.db"), x => x));
+                            string lastBk = Directory.GetFiles(Util.BackupDir, "piaoju-*.db").OrderByDescending(x => x).FirstOrDefault();
                             if (lastBk != null && (DateTime.Now - File.GetLastWriteTime(lastBk)).TotalHours < 20)
                                 needBackup = false;
                         }

@@ -37,7 +37,7 @@ namespace PiaojuPrint.UI
 
             Panel head = new Panel { Dock = DockStyle.Top, Height = Ui.S(64), BackColor = Color.White };
             head.Paint += delegate(object s, PaintEventArgs e) { try { using (Pen p = new Pen(Ui.Line)) e.Graphics.DrawLine(p, 0, head.Height - 1, head.Width, head.Height - 1); } catch { } };
-            head.Controls.Add(new Label { Text = "收款单位表", Font = Ui.F11B, ForeColor = Ui.Ink, Left = Ui.S(18), Top = Ui.S(12), AutoSize = true, BackColor = Color.Transparent });
+            head.Controls.Add(new Label { Text = "收款单位表", Font = Ui.F12B, ForeColor = Ui.Ink, Left = Ui.S(18), Top = Ui.S(12), AutoSize = true, BackColor = Color.Transparent });
             head.Controls.Add(new Label { Text = "预录入后，开单时在“收款单位”下拉即可选择；首次输入的新单位保存单据后自动进入本表。", Font = Ui.F8, ForeColor = Ui.Sub, Left = Ui.S(140), Top = Ui.S(20), AutoSize = true, BackColor = Color.Transparent });
 
             // The body's padding leaves a margin of the background colour around the white list

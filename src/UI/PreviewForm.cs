@@ -7,7 +7,7 @@ using PiaojuPrint.Core;
 namespace PiaojuPrint.UI {
     public class PreviewForm : Form {
         readonly List<DocData> _docs;
-        readonly Func<DocData, object> _layout;
+        readonly Func<DocData, object> _layoutOf;
         readonly AppConfig _cfg;
         PictureBox _pic;
         Label _info, _posInfo;
@@ -21,15 +21,15 @@ namespace PiaojuPrint.UI {
         PrintGeometryPlan _lastPlan;
         string _printer = "";
         string _paperCtxKey = "";
-        public PreviewForm(List<DocData> docs, Func<DocData, object> layout, AppConfig cfg, string title = "打印预览") {
+        public PreviewForm(List<DocData> docs, Func<DocData, object> layoutOf, AppConfig cfg, string title = "打印预览") {
             _docs = docs ?? new List<DocData>();
-            _layout = layout;
+            _layoutOf = layoutOf;
             _cfg = cfg;
             // An empty configured printer falls back to the system default; applying the saved
             // per-printer profile is best-effort, so the preview still opens without it.
             _printer = string.IsNullOrWhiteSpace(_cfg.DefaultPrinter) ? Printing.DefaultPrinterName() : _cfg.DefaultPrinter;
             try { PrintProfiles.ApplyTo(_cfg, _printer); } catch { }
-            this.Text = title;
+            Text = title;
             var wa = Screen.PrimaryScreen.WorkingArea;
             Width = Math.Min(Ui.S(1180), Math.Max(Ui.S(900), wa.Width - Ui.S(60)));
             Height = Math.Min(Ui.S(800), Math.Max(Ui.S(620), wa.Height - Ui.S(60)));
@@ -182,7 +182,7 @@ namespace PiaojuPrint.UI {
                     // Fit DPI is the pixels available per inch of paper on the tighter axis, e.g.
                     // a 1000×700 px area and 240×140 mm paper give min(105.8, 127) ≈ 105.8 dpi,
                     // then held to 60..300.
-                    double fit = Math.Min(maxW / (paperWMm / 25.4), maxH / (paperHMm / 25.4));
+                    double fit = Math.Min(maxW / Units.MmToInch(paperWMm), maxH / Units.MmToInch(paperHMm));
                     // Manual zoom maps 1.0 to 153.6 dpi (96 × 1.6); the zoom itself stays within
                     // 0.3..3.0.
                     double dpi = _fit ? Math.Max(60, Math.Min(300, fit)) : 96.0 * _zoom * 1.6;
@@ -191,7 +191,7 @@ namespace PiaojuPrint.UI {
                     // PictureBox never paints a disposed image; if rendering throws, the old image
                     // stays shown.
                     var oldImg = _pic.Image;
-                    _pic.Image = Printing.RenderOnPaperPlan(_layout(doc), doc, paperWMm, paperHMm, dpi, rotation,
+                    _pic.Image = Printing.RenderOnPaperPlan(_layoutOf(doc), doc, paperWMm, paperHMm, dpi, rotation,
                         opt, pc.PrintableOrFull(), pc.PrintableKnown, Color.White, true, out plan);
                     _lastPlan = plan;
                     if (oldImg != null) oldImg.Dispose();
@@ -206,10 +206,10 @@ namespace PiaojuPrint.UI {
                 } else {
                     // Design mode always fits the fixed 240×140 mm layout and clears the plan, so
                     // nudges fall back to the stored config offsets.
-                    double fit = Math.Min(maxW / (240.0 / 25.4), maxH / (140.0 / 25.4));
+                    double fit = Math.Min(maxW / Units.MmToInch(240), maxH / Units.MmToInch(140));
                     double dpi = _fit ? Math.Max(60, Math.Min(300, fit)) : 96.0 * _zoom * 1.6;
                     var oldImg = _pic.Image;
-                    _pic.Image = PageRender.Render(doc.Kind, _layout(doc), doc, dpi);
+                    _pic.Image = PageRender.Render(doc.Kind, _layoutOf(doc), doc, dpi);
                     _lastPlan = null;
                     if (oldImg != null) oldImg.Dispose();
                     infoText = "共 " + _docs.Count + " 页　第 " + (_page + 1) + " 页　" + DocKind.Name(doc.Kind) + "　" + doc.DocDate.ToString("yyyy-MM-dd")
@@ -248,7 +248,7 @@ namespace PiaojuPrint.UI {
                 if (sd.ShowDialog(this) != DialogResult.OK) return;
                 try {
                     PrintResult r;
-                    using (Ui.Busy(this, "正在导出 PDF…")) r = Printing.ExportPdf(sd.FileName, _docs, _layout);
+                    using (Ui.Busy(this, "正在导出 PDF…")) r = Printing.ExportPdf(sd.FileName, _docs, _layoutOf);
                     if (!r.Ok) {
                         Util.Warn(r.Message);
                         return;
@@ -266,7 +266,7 @@ namespace PiaojuPrint.UI {
             try {
                 var opt = PrintProfiles.MakeOptions(_cfg, _printer, _cfg.Copies);
                 PrintResult r;
-                using (Ui.Busy(this, "正在发送到打印机…")) r = Printing.Print(_docs, _layout, opt);
+                using (Ui.Busy(this, "正在发送到打印机…")) r = Printing.Print(_docs, _layoutOf, opt);
                 if (!r.Ok) Util.Warn(r.Message);
                 else {
                     string msg = r.Message;
@@ -275,10 +275,6 @@ namespace PiaojuPrint.UI {
                 }
             } catch (Exception ex) { Util.Error("打印失败：" + ex.Message); }
         }
-        /// <summary>
-        /// Only calls the base class; fit re-rendering is handled by the PictureBox Resize handler.
-        /// </summary>
-        protected override void OnResize(EventArgs e) { base.OnResize(e); }
         /// <summary>
         /// A focused button takes the arrow keys as dialog keys that move the focus, and they never
         /// reach KeyDown; here they are handed to KeyDown, so they nudge as with any focus.

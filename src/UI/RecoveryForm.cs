@@ -10,9 +10,9 @@ namespace PiaojuPrint.UI {
         public RecoveryForm(Exception ex, string logPath) {
             _ex = ex; _logPath = logPath;
             Text = Util.AppTitle + " - 恢复"; Width = Ui.S(760); Height = Ui.S(500); MinimumSize = Ui.SS(680, 440);
-            StartPosition = FormStartPosition.CenterScreen; BackColor = Color.White; Font = new Font("Microsoft YaHei", 9F); AutoScaleMode = AutoScaleMode.None;
+            StartPosition = FormStartPosition.CenterScreen; BackColor = Color.White; Font = Ui.F9; AutoScaleMode = AutoScaleMode.None;
             try { Icon = Resource.AppIcon(); } catch { }
-            var lbl = new Label { Text = "程序启动时遇到问题", Font = new Font("Microsoft YaHei", 15F, FontStyle.Bold), ForeColor = Color.FromArgb(200, 55, 55), AutoSize = true, Left = Ui.S(26), Top = Ui.S(22) };
+            var lbl = new Label { Text = "程序启动时遇到问题", Font = Ui.FTitle, ForeColor = Ui.Err, AutoSize = true, Left = Ui.S(26), Top = Ui.S(22) };
             Controls.Add(lbl);
             var msg = new Label { Left = Ui.S(26), Top = Ui.S(68), Width = Ui.S(700), Height = Ui.S(232), ForeColor = Color.FromArgb(60, 66, 80),
                 Text = "错误信息：" + (ex == null ? "未知" : ex.Message) + "\r\n\r\n详细信息已写入日志：\r\n" + logPath +
@@ -22,11 +22,8 @@ namespace PiaojuPrint.UI {
             // Each action's exception is caught, logged and shown, so a failing button tells the
             // user without raising a second crash from the recovery window.
             Action<string, Action> add = (t, a) => { var b = Ui.Secondary(t, delegate { try { a(); } catch (Exception e) { Util.Log("recovery", e.Message); Util.Error(t + "失败：" + e.Message); } }, 116); b.Margin = new Padding(0, 0, Ui.S(8), 0); flow.Controls.Add(b); };
-            foreach (var p in new[] { new[] { "查看日志", "log" }, new[] { "打开数据目录", "data" }, new[] { "运行诊断", "diag" }, new[] { "重试启动", "retry" } }) {
-                // Copied to a loop-local variable so each lambda captures its own action key.
-                var what = p[1];
-                add(p[0], () => Act(what));
-            }
+            foreach (var p in new[] { new[] { "查看日志", "log" }, new[] { "打开数据目录", "data" }, new[] { "运行诊断", "diag" }, new[] { "重试启动", "retry" } })
+                add(p[0], () => Act(p[1]));
             var close = Ui.Primary("退出", delegate { Close(); }, 116); close.Margin = new Padding(Ui.S(8), 0, 0, 0);
             close.Anchor = AnchorStyles.Top | AnchorStyles.Right; close.Left = Ui.S(592); close.Top = Ui.S(310);
             Controls.Add(flow); Controls.Add(close); close.BringToFront();
@@ -58,7 +55,7 @@ namespace PiaojuPrint.UI {
             } else if (what == "retry") {
                 // A restart can fail, for example when the process is not a standard Windows Forms
                 // launch, so the error is shown instead of being passed to the button handler.
-                try { System.Windows.Forms.Application.Restart(); } catch (Exception e) { Util.Error("无法自动重启：" + e.Message); }
+                try { Application.Restart(); } catch (Exception e) { Util.Error("无法自动重启：" + e.Message); }
             }
         }
         readonly Exception _ex;

@@ -460,10 +460,10 @@ namespace PiaojuPrint.UI
                     string subtitle = _mode == 0 ? "按月份统计付款与报销合计（元）" : "按" + (_mode == 1 ? "部门" : (_mode == 2 ? "收款单位" : (_mode == 3 ? "付款方式" : "状态"))) + "统计（元）";
                     int pad = Ui.S(16), pr = Ui.S(18), top = Ui.S(74), bottom = Ui.S(48);
                     // The title font is created and disposed within each paint.
-                    using (var f9 = new Font(Ui.F9B.FontFamily, 10f, FontStyle.Bold))
+                    using (var titleFont = new Font(Ui.F9B.FontFamily, 10f, FontStyle.Bold))
                     using (var ink = new SolidBrush(Ui.Ink)) using (var sub2 = new SolidBrush(Ui.Sub))
                     {
-                        g.DrawString(title, f9, ink, pad, Ui.S(14));
+                        g.DrawString(title, titleFont, ink, pad, Ui.S(14));
                         g.DrawString(subtitle, Ui.F8, sub2, pad, Ui.S(34));
                     }
                     using (var f8 = new Font(Ui.F9.FontFamily, 8f))
@@ -471,7 +471,7 @@ namespace PiaojuPrint.UI
                     using (var sub = new SolidBrush(Ui.Sub))
                     using (var blue = new SolidBrush(Ui.Accent))
                     using (var lv = new SolidBrush(Color.FromArgb(124, 82, 214)))
-                    using (var line = new Pen(Color.FromArgb(238, 241, 246)))
+                    using (var line = new Pen(Ui.LineSoft))
                     using (var zero = new Pen(Color.FromArgb(214, 221, 231)))
                     {
                         if (_mode == 0)

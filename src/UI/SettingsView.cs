@@ -317,7 +317,6 @@ namespace PiaojuPrint.UI
 
             _source = Ui.Combo(300, true);
             Row(g1, r1++, "进纸盘", _source);
-            _source.SelectedIndexChanged += delegate { /* 选中后等“保存设置”写入 */ };
 
             _paper = Ui.Combo(320);
             _paper.Items.AddRange(new object[]
@@ -562,10 +561,10 @@ namespace PiaojuPrint.UI
             barData.Controls.Add(res);
             AddExtra(body, barData);
 
-            body = Card(_rightStack, "关于", "v2.11.4", out body);
+            body = Card(_rightStack, "关于", "v" + Program.AppVersion, out body);
             AddExtra(body, new Label
             {
-                Text = "票小印 v2.11.4\r\n支持：付款申请单（240×140mm）、费用报销单（240×140mm）、xlsx 导入、批量打印、\r\n档案查询、统计报表、模板微调。\r\n.NET Framework 4.8 · SQLite（Windows 内置 winsqlite3）· 免安装运行\r\n数据与配置保存在用户目录，不含任何第三方原生组件。",
+                Text = "票小印 v" + Program.AppVersion + "\r\n支持：付款申请单（240×140mm）、费用报销单（240×140mm）、xlsx 导入、批量打印、\r\n档案查询、统计报表、模板微调。\r\n.NET Framework 4.8 · SQLite（Windows 内置 winsqlite3）· 免安装运行\r\n数据与配置保存在用户目录，不含任何第三方原生组件。",
                 AutoSize = true, ForeColor = Ui.Sub, Font = Ui.F8, BackColor = Color.Transparent
             });
             var aboutBtn = Ui.Secondary("关于本软件", delegate
@@ -838,7 +837,7 @@ namespace PiaojuPrint.UI
                 UpdateDbInfo();
                 // Only a MainForm host gets its data views refreshed; a failure there is logged
                 // and does not block the success message.
-                try { if (FindForm() as MainForm != null) ((MainForm)FindForm()).RefreshDataViews(); } catch (Exception refEx) { Util.Log("clearrefresh", refEx.Message); }
+                try { if (FindForm() is MainForm main) main.RefreshDataViews(); } catch (Exception refEx) { Util.Log("clearrefresh", refEx.Message); }
                 Util.Info("已清空 " + deleted + " 张单据（清空前已自动备份）。");
             }
             catch (Exception ex) { Util.Error("清空失败：" + ex.Message); }
@@ -1030,13 +1029,12 @@ namespace PiaojuPrint.UI
         {
             try
             {
-                string err;
-                bool ok = Printing.SupportsFormPaper(CurrentPrinterName(), out err);
+                string sizeName;
+                bool ok = Printing.SupportsFormPaper(CurrentPrinterName(), out sizeName);
                 if (_paperInfo != null)
                 {
-                    // On success, err carries the detected paper description shown in brackets.
                     _paperInfo.Text = ok
-                        ? "检测结果：该打印机提供 240×140 纸张（" + err + "），可按实际尺寸 1:1 打印。"
+                        ? "检测结果：该打印机提供 240×140 纸张（" + sizeName + "），可按实际尺寸 1:1 打印。"
                         : "检测结果：该打印机未提供 240×140 纸张，将按自定义 240×140 发送；若驱动忽略该尺寸，请先在打印机属性中添加纸张（或改用 A4 模式）。";
                     _paperInfo.ForeColor = ok ? Ui.Ok : Ui.Warn;
                     ScheduleReflow();

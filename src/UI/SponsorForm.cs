@@ -15,8 +15,8 @@ namespace PiaojuPrint.UI
     /// 内部坐标因 X 用 96 DPI 基准（结果单位未换算）、Y 用 Form.DeviceDpi 单位错配
     /// （例如 DPI≥140% 的高分屏调用 DeviceDpi 会把 Y 放大到 1.5–2 倍），任何定宽控件在 DPI≥140%
     /// 内容高度突破高度上限、原生对话框无法滚动，控件跌出窗体边界外。
-    /// 因此所有水平尺寸统一用 96 DPI 基准 + Ui.DpiScale 换算（不用 DeviceDpi），
-    /// 所有纵向尺寸（控件高度 / 行距 / 标题块）同样用 96 DPI 基准 + Ui.DpiScale 换算，
+    /// 因此所有水平尺寸统一用 96 DPI 基准 + Ui.S 换算（不用 DeviceDpi），
+    /// 所有纵向尺寸（控件高度 / 行距 / 标题块）同样用 96 DPI 基准 + Ui.S 换算，
     /// 保证横向纵向单位严格一致、不发生错配，如此得到的布局在 100%–200% 任意 DPI 下不溢出。
     /// 中文无空格，自动换行无效（Label.AutoSize=false 也不会按字符断行），因此所有文本统一用
     /// “AutoSize=true + MaximumSize=Size(宽,0) + 行高对齐”实现软换行：Height=0 表示无限高，
@@ -24,7 +24,7 @@ namespace PiaojuPrint.UI
     /// </summary>
     public class SponsorForm : Form
     {
-        // ---- 逻辑单位基准（96 DPI 基准，均会按 Ui.DpiScale 缩放，保证水平/纵向同基准；Y 不再用 DeviceDpi）----
+        // ---- 逻辑单位基准（96 DPI 基准，均会按 Ui.S 缩放，保证水平/纵向同基准；Y 不再用 DeviceDpi）----
         private const int WinWidth = 1000;
         private const int WinHeight = 760;
         private const int HeadHeight = 76;
@@ -87,12 +87,12 @@ namespace PiaojuPrint.UI
 
             var header = new Panel { Dock = DockStyle.Top, Height = Ui.S(HeadHeight), BackColor = Ui.Side };
             var hi = Ui.GlyphBox(Icons.Kind.Heart, 32, Color.White, Ui.Side);
-            hi.Left = Ui.S(32); hi.Top = Ui.S(11);
+            hi.Left = Ui.S(EmblemX); hi.Top = Ui.S(11);
             header.Controls.Add(hi);
             header.Controls.Add(new Label { Text = "赞助支持", Left = Ui.S(TextX), Top = Ui.S(11), AutoSize = true, Font = Ui.FTitle, ForeColor = Color.White, BackColor = Color.Transparent });
             header.Controls.Add(new Label { Text = "本软件免费使用。你的赞助将用于它的持续维护与改进。", Left = Ui.S(TextX), Top = Ui.S(47), AutoSize = true, Font = Ui.F8, ForeColor = Color.FromArgb(190, 200, 218), BackColor = Color.Transparent });
 
-            var body = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(Ui.S(32), Ui.S(20), Ui.S(32), Ui.S(20)) };
+            var body = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(Ui.S(PadL), Ui.S(PadT), Ui.S(PadR), Ui.S(PadB)) };
             _textHost = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
             _cardHost = new Panel { Dock = DockStyle.Right, Width = Ui.S(CardWidth), BackColor = Color.White };
             _footer = new Panel { Dock = DockStyle.Bottom, Height = Ui.S(48), BackColor = Color.White };
@@ -226,7 +226,7 @@ namespace PiaojuPrint.UI
                             row.Text.Top = y;
                             // Each row takes at least one 24 px line, or its wrapped height if
                             // that is taller, so multi-line text pushes the following rows down.
-                            y += Math.Max(Ui.S(24), row.Text.PreferredSize.Height);
+                            y += Math.Max(Ui.S(BodyLine), row.Text.PreferredSize.Height);
                         }
                         else
                         {
@@ -237,11 +237,11 @@ namespace PiaojuPrint.UI
                             row.Text.MaximumSize = new Size(available, 0);
                             row.Text.Left = Ui.S(16);
                             row.Text.Top = y;
-                            y += Math.Max(Ui.S(24), row.Text.PreferredSize.Height);
+                            y += Math.Max(Ui.S(BodyLine), row.Text.PreferredSize.Height);
                         }
                     }
                     // The gap is added only between sections, never after the last one.
-                    if (i < _sections.Count - 1) y += Ui.S(20);
+                    if (i < _sections.Count - 1) y += Ui.S(SectionGap);
                 }
             }
             catch { }

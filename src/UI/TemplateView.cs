@@ -298,12 +298,12 @@ namespace PiaojuPrint.UI
                 Height = Ui.S(40),
                 Dock = DockStyle.Fill, Margin = new Padding(0)
             };
-            var title_ = new Label
+            var titleLabel = new Label
             {
                 Text = title, AutoSize = true, Left = Ui.S(3), Top = Ui.S(12),
                 Font = Ui.F9B, ForeColor = Ui.Ink, BackColor = Color.Transparent
             };
-            head.Controls.Add(title_);
+            head.Controls.Add(titleLabel);
             if (!string.IsNullOrEmpty(hint))
                 head.Controls.Add(new Label
                 {
@@ -419,7 +419,7 @@ namespace PiaojuPrint.UI
                 bool wantTall;
                 try
                 {
-                    var ps = new System.Drawing.Printing.PrinterSettings { PrinterName = name };
+                    var ps = new PrinterSettings { PrinterName = name };
                     wantTall = Printing.WantTall(new PrintOptions { Orientation = _cfg.PaperOrientation }, ps);
                 }
                 catch { wantTall = _cfg.PaperOrientation == "tall"; }
@@ -481,7 +481,7 @@ namespace PiaojuPrint.UI
                 Image old = _preview.Image;
                 _preview.Image = PageRender.Render(
                     IsPay ? "payment" : "reimburse",
-                    (object)(IsPay ? (object)_pay : _rei), doc, dpi);
+                    IsPay ? (object)_pay : _rei, doc, dpi);
                 if (old != null) old.Dispose();
             }
             catch (Exception ex) { Util.Log("tpl-preview", ex.Message); }
@@ -551,7 +551,7 @@ namespace PiaojuPrint.UI
             using (var dlg = new SaveFileDialog { Filter = "模板文件 (*.json)|*.json" })
             {
                 dlg.FileName = (IsPay ? "payment-template" : "reimburse-template") + ".json";
-                if (dlg.ShowDialog(this.FindForm()) != DialogResult.OK) return;
+                if (dlg.ShowDialog(FindForm()) != DialogResult.OK) return;
                 try
                 {
                     // The current in-memory layout is saved first, so the file copied out is the
@@ -570,7 +570,7 @@ namespace PiaojuPrint.UI
         {
             using (var dlg = new OpenFileDialog { Filter = "模板文件 (*.json)|*.json", Title = "选择模板文件" })
             {
-                if (dlg.ShowDialog(this.FindForm()) != DialogResult.OK) return;
+                if (dlg.ShowDialog(FindForm()) != DialogResult.OK) return;
                 try
                 {
                     var dict = Json.ParseObject(File.ReadAllText(dlg.FileName, Encoding.UTF8));

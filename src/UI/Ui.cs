@@ -43,7 +43,7 @@ namespace PiaojuPrint.UI
         /// </summary>
         private static float _scale = 1f;            // 当前显示倍率，由 InitDpi 设置
 
-        private static Font _f8, _f9, _f10, _f9b, _f10b, _f11b, _fTitle, _fNav, _fNavB, _fNavTip, _fKpi, _fMono;
+        private static Font _f8, _f9, _f10, _f9b, _f10b, _f12b, _fTitle, _fNav, _fNavB, _fNavTip, _fKpi, _fMono;
 
         public static float Factor { get { return _scale; } }
 
@@ -77,10 +77,10 @@ namespace PiaojuPrint.UI
         public static Font F10{ get { return _f10 ?? (_f10 = new Font("Microsoft YaHei", 10)); } }
         public static Font F9B{ get { return _f9b ?? (_f9b = new Font("Microsoft YaHei", 9, FontStyle.Bold)); } }
         /// <summary>
-        /// The name says 10 but the size is 10.5 pt. F11B below is 12 pt.
+        /// The name says 10 but the size is 10.5 pt.
         /// </summary>
         public static Font F10B{ get { return _f10b ?? (_f10b = new Font("Microsoft YaHei", 10.5f, FontStyle.Bold)); } }
-        public static Font F11B{ get { return _f11b ?? (_f11b = new Font("Microsoft YaHei", 12, FontStyle.Bold)); } }
+        public static Font F12B{ get { return _f12b ?? (_f12b = new Font("Microsoft YaHei", 12, FontStyle.Bold)); } }
         public static Font FTitle{ get { return _fTitle ?? (_fTitle = new Font("Microsoft YaHei", 15, FontStyle.Bold)); } }
         public static Font FNav { get { return _fNav ?? (_fNav = new Font("Microsoft YaHei", 10)); } }
         public static Font FNavB{ get { return _fNavB ?? (_fNavB = new Font("Microsoft YaHei", 10, FontStyle.Bold)); } }
@@ -454,7 +454,7 @@ namespace PiaojuPrint.UI
         public static void StyleGrid(DataGridView g)
         {
             g.BorderStyle = BorderStyle.None; g.BackgroundColor = Card;
-            g.GridColor = Color.FromArgb(238, 241, 246);
+            g.GridColor = LineSoft;
             g.EnableHeadersVisualStyles = false;
 
             DataGridViewCellStyle hs = g.ColumnHeadersDefaultCellStyle;
