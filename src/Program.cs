@@ -508,11 +508,7 @@ namespace PiaojuPrint
                             pv.Left = 60; pv.Top = 40;
                             pv.Show();
                             Pump(900);
-                            using (var bmp = new System.Drawing.Bitmap(pv.Width, pv.Height))
-                            {
-                                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(pv.Location, System.Drawing.Point.Empty, pv.Size);
-                                bmp.Save(System.IO.Path.Combine(outDir, "07-preview.png"), System.Drawing.Imaging.ImageFormat.Png);
-                            }
+                            Shot(pv, System.IO.Path.Combine(outDir, "07-preview.png"));
                             pv.Close();
                         }
                     }
@@ -524,11 +520,7 @@ namespace PiaojuPrint
                         {
                             abt.StartPosition = FormStartPosition.Manual; abt.Left = 80; abt.Top = 60; abt.Show();
                             Pump(500);
-                            using (var bmp = new System.Drawing.Bitmap(abt.Width, abt.Height))
-                            {
-                                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(abt.Location, System.Drawing.Point.Empty, abt.Size);
-                                bmp.Save(System.IO.Path.Combine(outDir, "08-about.png"), System.Drawing.Imaging.ImageFormat.Png);
-                            }
+                            Shot(abt, System.IO.Path.Combine(outDir, "08-about.png"));
                             abt.Close();
                         }
                     }
@@ -539,11 +531,7 @@ namespace PiaojuPrint
                         {
                             sp.StartPosition = FormStartPosition.Manual; sp.Left = 60; sp.Top = 40; sp.Show();
                             Pump(600);
-                            using (var bmp = new System.Drawing.Bitmap(sp.Width, sp.Height))
-                            {
-                                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(sp.Location, System.Drawing.Point.Empty, sp.Size);
-                                bmp.Save(System.IO.Path.Combine(outDir, "09-sponsor.png"), System.Drawing.Imaging.ImageFormat.Png);
-                            }
+                            Shot(sp, System.IO.Path.Combine(outDir, "09-sponsor.png"));
                             sp.Close();
                         }
                     }
@@ -623,7 +611,7 @@ namespace PiaojuPrint
                 };
                 // The resolver returns the layout object that matches each document's Kind.
                 // Anything other than "reimburse" gets the payment layout.
-                var res = Printing.ExportPdf(outPath, docs, (d) => d.Kind == "reimburse" ? (object)rem : (object)pay);
+                var res = Printing.ExportPdf(outPath, docs, (d) => d.Kind == "reimburse" ? (object)rem : pay);
                 sb.AppendLine("ok=" + res.Ok + " msg=" + res.Message);
                 if (System.IO.File.Exists(outPath)) sb.AppendLine("size=" + new System.IO.FileInfo(outPath).Length);
             }
@@ -680,10 +668,9 @@ namespace PiaojuPrint
         }
 
         /// <summary>
-        /// The help text lists only some of the modes handled in Main, and its version string is
-        /// kept separately from AppVersion.
+        /// The help text lists only some of the modes handled in Main.
         /// </summary>
-        const string HelpText = "票小印 2.11.4\n" +
+        const string HelpText = "票小印 " + AppVersion + "\n" +
             "  --render <目录>   生成空白/示例单据 PNG（300dpi）\n" +
             "  --selftest        运行自检（金额大写、数据库、导入导出）\n" +
             "  --samples         生成示例 xlsx 到导出目录\n" +

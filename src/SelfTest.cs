@@ -9,7 +9,7 @@ using PiaojuPrint.Core;
 namespace PiaojuPrint
 {
     /// <summary>命令行自检:
-    ///   Piaoju.exe --selftest [日志文件]
+    ///   PiaojuPrint.exe --selftest [日志文件]
     /// 覆盖核心逻辑,结果写到日志,退出码非零表示有失败项。</summary>
     internal static class SelfTest
     {
@@ -491,7 +491,7 @@ namespace PiaojuPrint
                 using (var bmpS = Printing.RenderOnPaperPlan(pl, doc, 140, 240, 96, 270, optSite, printableSite, true, Color.White, false, out var planSite))
                 {
                     var box = InkBox(bmpS);
-                    double px = 96 / 25.4;
+                    double px = Units.PxPerMm(96);
                     // Printable edges are converted to pixels at 96/25.4 ≈ 3.78 px/mm, rounded
                     // outward and widened by 2 px to absorb the sampling step in InkBox.
                     bool insideBmp = box.Left >= (int)Math.Floor(printableSite.Left * px) - 2
@@ -507,7 +507,7 @@ namespace PiaojuPrint
                         box.ToString() + string.Format(" 可打印=({0:0.#},{1:0.#})..({2:0.#},{3:0.#})mm",
                                                        printableSite.Left, printableSite.Top, printableSite.Right, printableSite.Bottom));
                     // 现场期望:墨迹上边 ≈7.15mm
-                    double readTop = PiaojuPrint.Core.Units.PxToMm(box.Top, 96.0);
+                    double readTop = Units.PxToMm(box.Top, 96.0);
                     Check("几何4b 实际墨迹上边≈7.15mm", Math.Abs(readTop - 7.15) < 1.0, "实际上边=" + readTop.ToString("0.00") + "mm");
                     // 判定一致性:plan 的判定应与位图判定一致
                     bool planOk = RectInside(planSite.InkRectMm, printableSite, 1.0);
@@ -612,10 +612,10 @@ namespace PiaojuPrint
             // A 0×0 box counts as no ink here, including a lone ink sample that is not at the
             // origin.
             if (box.Width == 0 && box.Height == 0) return RectangleF.Empty;
-            return new RectangleF((float)PiaojuPrint.Core.Units.PxToMm(box.X, dpi),
-                                  (float)PiaojuPrint.Core.Units.PxToMm(box.Y, dpi),
-                                  (float)PiaojuPrint.Core.Units.PxToMm(box.Width, dpi),
-                                  (float)PiaojuPrint.Core.Units.PxToMm(box.Height, dpi));
+            return new RectangleF((float)Units.PxToMm(box.X, dpi),
+                                  (float)Units.PxToMm(box.Y, dpi),
+                                  (float)Units.PxToMm(box.Width, dpi),
+                                  (float)Units.PxToMm(box.Height, dpi));
         }
 
         private static bool RectInside(RectangleF inner, RectangleF outer, double tolMm)
@@ -644,16 +644,16 @@ namespace PiaojuPrint
         {
             try
             {
-                using (var bmpS = PiaojuPrint.Core.Printing.RenderOnPaperPlan(layout, doc, paperW, paperH, dpi,
+                using (var bmpS = Printing.RenderOnPaperPlan(layout, doc, paperW, paperH, dpi,
                                                                               rotation, opt, printable, true, Color.White, false, out var plan))
                 {
                     bool planOk = RectInside(plan.InkRectMm, printable, 1.0);
                     bool bmpOk = InkInsideMm(bmpS, printable, dpi, 1.0);
                     Check(name + " plan/bitmap 可打印区判定一致", planOk == bmpOk && planOk,
                           "plan=" + planOk + " bitmap=" + bmpOk + " planInk=" + plan.InkRectMm.ToString() + " bmpInk=" + InkBoxMm(bmpS, dpi).ToString());
-                    using (var bmp = PiaojuPrint.Core.PageRender.Render(doc.Kind, layout, doc, dpi))
+                    using (var bmp = PageRender.Render(doc.Kind, layout, doc, dpi))
                     {
-                        var mapped = PiaojuPrint.Core.PrintGeometry.MapLayoutRect(plan, InkBoxMm(bmp, dpi));
+                        var mapped = PrintGeometry.MapLayoutRect(plan, InkBoxMm(bmp, dpi));
                         var actual = InkBoxMm(bmpS, dpi);
                         Check(name + " 映射与位图墨迹误差≤1mm",
                               Math.Abs(mapped.Left - actual.Left) <= 1 && Math.Abs(mapped.Top - actual.Top) <= 1

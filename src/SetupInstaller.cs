@@ -50,7 +50,7 @@ namespace PiaojuPrint
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\PiaoXiaoYin"))
                 {
                     k.SetValue("DisplayName", "票小印");
-                    k.SetValue("DisplayVersion", "2.11.4");
+                    k.SetValue("DisplayVersion", Program.AppVersion);
                     k.SetValue("Publisher", "示例软件工作室");
                     k.SetValue("InstallLocation", dst);
                     k.SetValue("DisplayIcon", exe + ",0");
